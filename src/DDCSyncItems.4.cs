@@ -430,7 +430,8 @@ namespace SeltaVex
                                 // on the exact lowercase strings, so ".DOCX" passes this check but
                                 // matches no inner branch. It then falls to the final IFilter
                                 // branch. Extensions not in this list go to the IFilter path at
-                                // the outer else.
+                                // the else paired with this list; types the mask rules out are
+                                // not read at all.
                                 if (string.Compare(strExtension, ".rtf", StringComparison.OrdinalIgnoreCase) == 0 || string.Compare(strExtension, ".docx", StringComparison.OrdinalIgnoreCase) == 0 || string.Compare(strExtension, ".xlsm", StringComparison.OrdinalIgnoreCase) == 0
                                    || string.Compare(strExtension, ".ods", StringComparison.OrdinalIgnoreCase) == 0 || string.Compare(strExtension, ".log", StringComparison.OrdinalIgnoreCase) == 0 || string.Compare(strExtension, ".pptx", StringComparison.OrdinalIgnoreCase) == 0
                                    || string.Compare(strExtension, ".doc", StringComparison.OrdinalIgnoreCase) == 0 || string.Compare(strExtension, ".pptm", StringComparison.OrdinalIgnoreCase) == 0 || string.Compare(strExtension, ".mht", StringComparison.OrdinalIgnoreCase) == 0 || string.Compare(strExtension, ".xlsx", StringComparison.OrdinalIgnoreCase) == 0
@@ -803,7 +804,6 @@ namespace SeltaVex
                                         }
                                     }
                                 }
-                            }
                             else
                             {
                                 byte[] bytes = null;
@@ -851,6 +851,7 @@ namespace SeltaVex
                                     // and non-file attachments assign strSensitiveInfo outright.
                                     strSensitiveInfo += ObjDataDiscovery.GetSensitiveInfo(strActualFileData, ref objErrorDetail);
                                 }
+                            }
                             }
                         }
                     }

@@ -1123,18 +1123,6 @@ namespace SeltaVex
             }
         }
 
-        /// <summary>
-        /// Returns the last segment of an attachment name after any '\\', '/' or ':'. For example,
-        /// "a/b:c.txt" gives "c.txt". The names "." and ".." become "_", so the result can never
-        /// point at the target folder or its parent.
-        /// </summary>
-        private static string GetAttachmentFileName(string strName)
-        {
-            int iIndex = strName.LastIndexOfAny(new[] { '\\', '/', ':' });
-            string strResult = iIndex >= 0 ? strName.Substring(iIndex + 1) : strName;
-            return (strResult == "." || strResult == "..") ? "_" : strResult;
-        }
-
 
     }
 }
