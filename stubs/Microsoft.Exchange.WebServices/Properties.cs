@@ -1,7 +1,6 @@
 // Stand-in for the EWS Managed API and the Exchange server behind it (see README): property definitions,
 // extended properties and property sets.
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 
 namespace Microsoft.Exchange.WebServices.Data
@@ -126,19 +125,16 @@ namespace Microsoft.Exchange.WebServices.Data
     }
 
     /// <summary>
-    /// The properties a caller asks for. The stand-in returns every property an object has, so a set only
-    /// records the request.
+    /// The properties a caller asks for. The stand-in returns every property an object has, so the
+    /// properties asked for are not kept.
     /// </summary>
     public sealed class PropertySet
     {
         public static readonly PropertySet FirstClassProperties = new PropertySet(BasePropertySet.FirstClassProperties);
 
-        private readonly List<PropertyDefinitionBase> m_listProperties = new List<PropertyDefinitionBase>();
-
         public PropertySet(BasePropertySet basePropertySet, params PropertyDefinitionBase[] additionalProperties)
         {
             BasePropertySet = basePropertySet;
-            m_listProperties.AddRange(additionalProperties);
         }
 
         public PropertySet(params PropertyDefinitionBase[] additionalProperties)
@@ -152,7 +148,6 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public void Add(PropertyDefinitionBase property)
         {
-            m_listProperties.Add(property);
         }
     }
 }
