@@ -884,10 +884,11 @@ namespace SeltaVex
                 {
                     strSensitiveInfo = string.Empty;
                 }
-                else if (strSensitiveInfo.Length < 10)
+                else if (strSensitiveInfo.Replace("<ps></ps>", "").Length < 10)
                 {
-                    // Findings shorter than 10 characters are treated as empty. The item still
-                    // gets its folder path and checksum tags, but no findings tag or log entry.
+                    // Findings shorter than 10 characters, not counting empty "<ps></ps>" scan
+                    // results, are treated as empty. The item still gets its folder path and
+                    // checksum tags, but no findings tag or log entry.
                     strSensitiveInfo = string.Empty;
                 }
                 else
@@ -919,8 +920,8 @@ namespace SeltaVex
                     // Each kept fragment was prefixed with "</p>", so the first 4 characters are
                     // dropped and one closing tag is added. For example, "<p>a</p><p>b</p>" splits
                     // into "<p>a", "<p>b" and "". That builds "</p><p>a</p><p>b", which becomes
-                    // "<p>a</p><p>b</p>". If no fragment is kept the string is empty, and
-                    // Substring(4) throws.
+                    // "<p>a</p><p>b</p>". At least one fragment is kept, since findings made
+                    // only of empty scan results were left out above.
                     strSensitiveInfo = uniquedata.Substring(4) + "</p>";
                     strSensitiveInfo = "<ps>" + strSensitiveInfo + "</ps>";
                     strinternetMsgIdValue = strinternetMsgIdValue.TrimStart('<').TrimEnd('>');

@@ -983,9 +983,9 @@ namespace SeltaVex
                 }
                 else
                 {
-                    // A result shorter than 10 characters is dropped, and the item is then stamped
-                    // with path and checksum only.
-                    if (strIndexKeyWords.Length < 10)
+                    // A result shorter than 10 characters, not counting empty "<ps></ps>" scan
+                    // results, is dropped, and the item is then stamped with path and checksum only.
+                    if (strIndexKeyWords.Replace("<ps></ps>", "").Length < 10)
                     {
                         strIndexKeyWords = "";
                     }
@@ -1020,8 +1020,7 @@ namespace SeltaVex
 
                         // Substring(4) removes the leading "</p>", and one "</p>" is added back at
                         // the end. The example above becomes "<p>a</p><p>b</p>". allText is never
-                        // empty here, because the first piece is at least 10 characters minus the
-                        // removed tags.
+                        // empty here, because results made only of empty scans were dropped above.
                         strIndexKeyWords = allText.Substring(4) + "</p>";
                         strIndexKeyWords = "<ps>" + strIndexKeyWords + "</ps>";
                         strMailID = strMailID.TrimStart('<').TrimEnd('>');

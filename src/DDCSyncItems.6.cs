@@ -960,9 +960,10 @@ namespace SeltaVex
                 else
                 {
 
-                    // Results shorter than 10 characters are treated as no findings. For example,
-                    // a 6-character result is cleared and is neither tagged nor indexed.
-                    if (strBody.Length < 10)//we need minimum 10 char
+                    // Results shorter than 10 characters, not counting empty "<ps></ps>" scan
+                    // results, are treated as no findings. For example, a 6-character result is
+                    // cleared and is neither tagged nor indexed.
+                    if (strBody.Replace("<ps></ps>", "").Length < 10)//we need minimum 10 char
                     {
                         strBody = "";
                     }

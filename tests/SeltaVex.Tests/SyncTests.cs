@@ -53,6 +53,22 @@ namespace SeltaVex.Tests
         }
 
         [Fact]
+        public void Sync_AnItemWhoseAttachmentsHoldNoFindings_IsStampedAndTheFolderGoesOn()
+        {
+            using (TestStore store = new TestStore())
+            {
+                string strPlain = store.AddItem("Inbox", "A-Plain", "Nothing here.", TextFile("a.txt", "menu"), TextFile("b.txt", "agenda"));
+                store.AddItem("Inbox", "B-Payroll", "My SSN is 123-45-6789.");
+
+                store.NewSync().StartSyncFolderItems();
+
+                Assert.Contains("<sub>B-Payroll</sub>", Assert.Single(store.Records));
+                Assert.Null(Tag(strPlain, "lp_ddc"));
+                Assert.Equal("C0FFEE", Tag(strPlain, "PCHK"));
+            }
+        }
+
+        [Fact]
         public void Stop_RequestedBeforeTheRun_LeavesNoRecordAndIsLogged()
         {
             using (TestStore store = new TestStore())
