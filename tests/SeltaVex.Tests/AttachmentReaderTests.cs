@@ -59,7 +59,7 @@ namespace SeltaVex.Tests
         }
 
         [Fact]
-        public void Sync_ReadsImagesByOcr_PdfText_AndFilterHostTypes_AndReportsTypesWithoutFilter()
+        public void Sync_ReadsImagesByOcr_PdfText_AndFilterHostTypes_AndReportsWhatItCannotRead()
         {
             using (TestStore store = new TestStore())
             {
@@ -67,6 +67,7 @@ namespace SeltaVex.Tests
                 store.AddItem("Inbox", "Statement", "See PDF.", ("statement.pdf", Pdf("Account holder SSN 123-45-6789")));
                 store.AddItem("Inbox", "Setup", "See inf.", ("setup.inf", Encoding.ASCII.GetBytes("[Strings]\r\nNote=confidential\r\n")));
                 store.AddItem("Inbox", "Bundle", "See zip.", ("files.zip", Package(("ssn.txt", "SSN 987-65-4321"))));
+                store.AddItem("Inbox", "Broken", "See both.", ("broken.png", Encoding.ASCII.GetBytes("no image")), ("broken.pdf", Encoding.ASCII.GetBytes("no pdf")));
 
                 store.NewSync().StartSyncFolderItems();
 
@@ -75,6 +76,8 @@ namespace SeltaVex.Tests
                 AssertFound(store.Records, "Setup", "<p>Confidential:confidential</p>");
                 Assert.DoesNotContain(store.Records, r => r.Contains("<sub>Bundle</sub>"));
                 Assert.Contains(store.Failures, f => f.Contains("Attachment Name : files.zipFile type not supported.") && f.Contains("<LEP_SEP>Bundle<LEP_SEP>"));
+                Assert.Contains(store.Failures, f => f.Contains("Failed : Attachment Name : broken.png due to error : "));
+                Assert.Contains(store.Failures, f => f.Contains("Failed : Attachment Name : broken.pdf due to error : "));
             }
         }
 
