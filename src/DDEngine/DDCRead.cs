@@ -42,12 +42,13 @@ namespace DDEngine
         }
 
         /// <summary>
-        /// Returns the text the filter host's filter gives for the file. Where there is no filter
-        /// for its type, strError is set to "No IFilter defilned for " + the extension and "" is
-        /// returned; a failed read sets strError to its message.
+        /// Returns the text the filter host's filter gives for the file, and strError "". Where
+        /// there is no filter for its type, strError is set to "No IFilter defilned for " + the
+        /// extension and "" is returned; a failed read sets strError to its message.
         /// </summary>
         public string ReadFileByIFilter(string strFilePath, ref string strError)
         {
+            strError = "";
             ITextFilter filter;
             if (FilterHost.LoadIFilter(strFilePath, out filter) != FilterHost.S_OK)
             {

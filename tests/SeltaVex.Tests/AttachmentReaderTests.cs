@@ -66,7 +66,7 @@ namespace SeltaVex.Tests
                 store.AddItem("Inbox", "Scan", "See image.", ("scan.png", Image("FALCON")));
                 store.AddItem("Inbox", "Statement", "See PDF.", ("statement.pdf", Pdf("Account holder SSN 123-45-6789")));
                 store.AddItem("Inbox", "Setup", "See inf.", ("setup.inf", Encoding.ASCII.GetBytes("[Strings]\r\nNote=confidential\r\n")));
-                store.AddItem("Inbox", "Bundle", "See zip.", ("files.zip", Package(("ssn.txt", "SSN 987-65-4321"))));
+                store.AddItem("Inbox", "Bundle", "See zip.", ("files.zip", Package(("ssn.txt", "SSN 987-65-4321"))), ("readme.md", Encoding.ASCII.GetBytes("Unpack first.")));
                 store.AddItem("Inbox", "Broken", "See both.", ("broken.png", Encoding.ASCII.GetBytes("no image")), ("broken.pdf", Encoding.ASCII.GetBytes("no pdf")));
 
                 store.NewSync().StartSyncFolderItems();
@@ -75,7 +75,7 @@ namespace SeltaVex.Tests
                 AssertFound(store.Records, "Statement", "<p>SSN:123-45-6789</p>");
                 AssertFound(store.Records, "Setup", "<p>Confidential:confidential</p>");
                 Assert.DoesNotContain(store.Records, r => r.Contains("<sub>Bundle</sub>"));
-                Assert.Contains(store.Failures, f => f.Contains("Attachment Name : files.zipFile type not supported.") && f.Contains("<LEP_SEP>Bundle<LEP_SEP>"));
+                Assert.Contains("Attachment Name : files.zipFile type not supported.", Assert.Single(store.Failures, f => f.Contains("<LEP_SEP>Bundle<LEP_SEP>")));
                 Assert.Contains(store.Failures, f => f.Contains("Failed : Attachment Name : broken.png due to error : "));
                 Assert.Contains(store.Failures, f => f.Contains("Failed : Attachment Name : broken.pdf due to error : "));
             }
