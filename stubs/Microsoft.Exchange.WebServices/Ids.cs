@@ -43,10 +43,5 @@ namespace Microsoft.Exchange.WebServices.Data
         }
 
         internal string RelativePath { get; }
-
-        public override string ToString()
-        {
-            return RelativePath;
-        }
     }
 }
