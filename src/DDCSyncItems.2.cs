@@ -51,10 +51,9 @@ namespace SeltaVex
                 strPath = MailboxEmailAddress;
                 ExtendedPropertyDefinition myPropertyDefinition = new ExtendedPropertyDefinition(Convert.ToInt32("0x10f4", 16), MapiPropertyType.Boolean);
 
-                // The view asks for pageSize + 1 items starting at offset. With pageSize 30 that
-                // is 31 items at offsets 0, 30, 60 and so on, because offset only ever grows by
-                // pageSize.
-                FolderView folderview = new FolderView(pageSize + 1, offset);
+                // The view asks for pageSize items starting at offset, and offset grows by
+                // pageSize, so the pages neither overlap nor leave a gap.
+                FolderView folderview = new FolderView(pageSize, offset);
 
                 folderview.PropertySet = new PropertySet(myPropertyDefinition, FolderSchema.DisplayName, FolderSchema.Id, FolderSchema.ChildFolderCount, FolderSchema.TotalCount, FolderSchema.ParentFolderId);
 
