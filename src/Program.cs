@@ -63,7 +63,9 @@ namespace SeltaVex
             XElement folders = settings.Element("Folders");
             XElement profile = settings.Element("Profile");
             XElement fileMask = profile.Element("FileMask");
-            string strBase = (string)folders.Attribute("Base");
+            // Full paths, because Mono maps the backslashes of File.Exists and File.Delete only in them,
+            // and the code removes its copies of attachments through those.
+            string strBase = Path.GetFullPath((string)folders.Attribute("Base"));
 
             SyncNotification notification = new SyncNotification
             {
@@ -92,7 +94,7 @@ namespace SeltaVex
                 ExchSuccessFilePath = strBase + "\\" + Macro.EXCHSUCCESSPATH,
                 ExchFailedFilePath = strBase + "\\" + Macro.EXCHFAILEDPATH,
                 LogFolderpath = strBase + "\\" + Macro.LOGS,
-                FilePathWriteInDrive = (string)folders.Attribute("WriteInDrive")
+                FilePathWriteInDrive = Path.GetFullPath((string)folders.Attribute("WriteInDrive"))
             };
 
             // Mono maps the backslashes of file paths (MONO_IOMAP=all) but not of the folders it
