@@ -1,8 +1,8 @@
 // Stand-in for the EWS Managed API and the Exchange server behind it (see README): an item is an XML
 // file in a folder's directory:
 //   <Item Subject="..." DeliveryTime="2026-11-02T09:30:00Z"><Body>...</Body><Attachment Name="a.docx">base64</Attachment>
-//     <Property Id="..." Name="..." Type="String">value</Property></Item>
-// Property elements hold the extended properties saved by Update.
+//     <ItemAttachment Name="Fwd: ..." /><Property Id="..." Name="..." Type="String">value</Property></Item>
+// ItemAttachment elements are attached items; Property elements hold the extended properties saved by Update.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -28,8 +28,9 @@ namespace Microsoft.Exchange.WebServices.Data
         {
             m_strFile = strFile;
             m_objDocument = XDocument.Load(strFile);
-            Attachments = Root.Elements("Attachment")
-                .Select(e => (Attachment)new FileAttachment((string)e.Attribute("Name"), Convert.FromBase64String(e.Value)))
+            Attachments = Root.Elements().Where(e => e.Name == "Attachment" || e.Name == "ItemAttachment")
+                .Select(e => e.Name == "ItemAttachment" ? new ItemAttachment((string)e.Attribute("Name"))
+                    : (Attachment)new FileAttachment((string)e.Attribute("Name"), Convert.FromBase64String(e.Value)))
                 .ToList();
 
             m_dictStoreProperties[s_objEntryId.Key] = Encoding.UTF8.GetBytes(strPathInStore);
@@ -171,6 +172,15 @@ namespace Microsoft.Exchange.WebServices.Data
         public void Load(Stream stream)
         {
             stream.Write(m_bytContent, 0, m_bytContent.Length);
+        }
+    }
+
+    /// <summary>An attached item, such as a forwarded message.</summary>
+    public sealed class ItemAttachment : Attachment
+    {
+        internal ItemAttachment(string strName)
+            : base(strName)
+        {
         }
     }
 }

@@ -21,7 +21,10 @@ namespace SeltaVex.Tests
             get { return Path.Combine(m_strRoot, "out"); }
         }
 
-        /// <summary>Writes an item into a folder ("Inbox/Sub") of alice's mailbox and returns its file.</summary>
+        /// <summary>
+        /// Writes an item into a folder ("Inbox/Sub") of alice's mailbox and returns its file. An
+        /// attachment with null content is an attached item.
+        /// </summary>
         public string AddItem(string strFolder, string strSubject, string strBody, params (string Name, byte[] Content)[] attachments)
         {
             AddFolder(strFolder);
@@ -30,7 +33,8 @@ namespace SeltaVex.Tests
                 new XAttribute("Subject", strSubject),
                 new XAttribute("DeliveryTime", "2026-11-02T09:30:00Z"),
                 new XElement("Body", strBody),
-                attachments.Select(a => new XElement("Attachment", new XAttribute("Name", a.Name), Convert.ToBase64String(a.Content)))).Save(strFile);
+                attachments.Select(a => a.Content == null ? new XElement("ItemAttachment", new XAttribute("Name", a.Name))
+                    : new XElement("Attachment", new XAttribute("Name", a.Name), Convert.ToBase64String(a.Content)))).Save(strFile);
             return strFile;
         }
 
