@@ -103,7 +103,8 @@ namespace SeltaVex
 
 
         /// <summary>
-        /// filePath and loc are not read here; only the first part under ppt/slides is read.
+        /// filePath and loc are not read here; every part under ppt/slides is read, so the text of
+        /// all slides is returned.
         /// </summary>
         private string ParseDataForPptx(Stream stream, string filePath, string loc, ref string strError)
         {
@@ -135,7 +136,7 @@ namespace SeltaVex
                                 select Environment.NewLine + p.Value;
 
 
-                            strInternalText = string.Join(Environment.NewLine, strings.ToArray().Select(p => p.ToString()));
+                            strInternalText = strInternalText + string.Join(Environment.NewLine, strings.ToArray().Select(p => p.ToString()));
                         }
                            
 
@@ -144,8 +145,6 @@ namespace SeltaVex
                             stream.Dispose();
                             stream = null;
                         }
-
-                        break;
                     }
                 }
 
@@ -228,9 +227,9 @@ namespace SeltaVex
             {
                 strError = ex.Message;
                 WriteErrorLog("Failed : Function ParseDataForMsDocx due to  : " + strError);
-                // Unlike the inner catch, this path returns the error message itself as the
-                // document text, so callers cannot tell it apart from content.
-                return strError;
+                // Like the inner catch, this path returns the text built so far, never the error
+                // message; the caller reports strError.
+                return strInternalText;
             }
 
             return strInternalText;

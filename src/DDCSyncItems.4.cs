@@ -408,30 +408,32 @@ namespace SeltaVex
                                     DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strinternetMsgIdValue, strSubject, objMailboxFolderListWithPath.strMbName, strActivityDateTime);
 
                                 WriteErrorLog(strError);
+                                strSensitiveInfo += ObjDataDiscovery.GetSensitiveInfo(strEmailbody + " " + strSubject, ref objErrorDetail);
                                 continue;
                             }
 
                             // An attachment whose name has no '.' has no extension to route on, so
-                            // it is skipped without being read.
+                            // it is skipped without being read; the body and subject are scanned in
+                            // its place.
                             if (fileAttachment.Name.LastIndexOf('.') == -1)
                             {
+                                strSensitiveInfo += ObjDataDiscovery.GetSensitiveInfo(strEmailbody + " " + strSubject, ref objErrorDetail);
                                 GC.Collect();
                                 continue;
                             }
                             string strFileName = string.Empty;
                             strFileName = fileAttachment.Name;
-                            // The extension includes the dot and is taken from the last dot, so
-                            // "report.v2.docx" gives ".docx".
-                            string strExtension = fileAttachment.Name.Substring(fileAttachment.Name.LastIndexOf('.'));
+                            // The extension includes the dot, is taken from the last dot and is
+                            // lower-cased, so "report.v2.DOCX" gives ".docx".
+                            string strExtension = fileAttachment.Name.Substring(fileAttachment.Name.LastIndexOf('.')).ToLowerInvariant();
                             if (!string.IsNullOrEmpty(strExtension) && IsFileTypeExecute(strExtension))
                             {
 
-                                // This list is compared ignoring case. The branches inside use ==
-                                // on the exact lowercase strings, so ".DOCX" passes this check but
-                                // matches no inner branch. It then falls to the final IFilter
-                                // branch. Extensions not in this list go to the IFilter path at
-                                // the else paired with this list; types the mask rules out are
-                                // not read at all.
+                                // This list is compared ignoring case, and the branches inside use
+                                // == on the lower-cased extension. Extensions not in this list go
+                                // to the IFilter path at the else paired with this list; types the
+                                // mask rules out are not read, and only the body and subject are
+                                // scanned for them.
                                 if (string.Compare(strExtension, ".rtf", StringComparison.OrdinalIgnoreCase) == 0 || string.Compare(strExtension, ".docx", StringComparison.OrdinalIgnoreCase) == 0 || string.Compare(strExtension, ".xlsm", StringComparison.OrdinalIgnoreCase) == 0
                                    || string.Compare(strExtension, ".ods", StringComparison.OrdinalIgnoreCase) == 0 || string.Compare(strExtension, ".log", StringComparison.OrdinalIgnoreCase) == 0 || string.Compare(strExtension, ".pptx", StringComparison.OrdinalIgnoreCase) == 0
                                    || string.Compare(strExtension, ".doc", StringComparison.OrdinalIgnoreCase) == 0 || string.Compare(strExtension, ".pptm", StringComparison.OrdinalIgnoreCase) == 0 || string.Compare(strExtension, ".mht", StringComparison.OrdinalIgnoreCase) == 0 || string.Compare(strExtension, ".xlsx", StringComparison.OrdinalIgnoreCase) == 0
@@ -447,11 +449,10 @@ namespace SeltaVex
                                     byte[] bytes = null;
                                     using (var sr = new StreamReader(ms))
                                     {
-                                        // GetBuffer returns the whole internal array whatever the
-                                        // stream position. That array can be longer than the data
-                                        // written, and the extra bytes are zero.
+                                        // ToArray copies just the data written, whatever the
+                                        // stream position, without the unused tail of the buffer.
                                         ms.Seek(0, SeekOrigin.Begin);
-                                        bytes = ms.GetBuffer();
+                                        bytes = ms.ToArray();
                                         if (bytes == null)
                                         {
                                             continue;
@@ -500,19 +501,20 @@ namespace SeltaVex
                                             // taken by OCR. An OCR error is reported through
                                             // ImgObjErrorDetail, not through strErrorReturn.
                                             strReadContent = ObjOCR.OCRTesseract(objBitmap, ref ImgObjErrorDetail);
+                                            objBitmap?.Dispose();
 
                                             if (!string.IsNullOrEmpty(ImgObjErrorDetail.strErrorMessage))
                                             {
                                                 string strerr = string.Empty;
                                                 strerr = "Attachment Name : " + strFileName;
                                                 string strError = string.Empty;
-                                                if (strErrorReturn.Contains("End of Central Directory"))
+                                                if (ImgObjErrorDetail.strErrorMessage.Contains("End of Central Directory"))
                                                 {
                                                     strError = strerr + " can not be processed.";
                                                 }
                                                 else
                                                 {
-                                                    strError = "Failed : " + strerr + " due to error : " + strErrorReturn;
+                                                    strError = "Failed : " + strerr + " due to error : " + ImgObjErrorDetail.strErrorMessage;
                                                 }
                                                 WriteErrorLog(strError);
                                                 DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strError,
@@ -537,13 +539,13 @@ namespace SeltaVex
                                                     string strerr = string.Empty;
                                                     strerr = "Attachment Name : " + strFileName;
                                                     string strError = string.Empty;
-                                                    if (strErrorReturn.Contains("End of Central Directory"))
+                                                    if (errorMsg.Contains("End of Central Directory"))
                                                     {
                                                         strError = strerr + " can not be processed.";
                                                     }
                                                     else
                                                     {
-                                                        strError = "Failed : " + strerr + " due to error : " + strErrorReturn;
+                                                        strError = "Failed : " + strerr + " due to error : " + errorMsg;
                                                     }
                                                     WriteErrorLog(errorMsg);
                                                     DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strError,
@@ -596,8 +598,8 @@ namespace SeltaVex
                                             using (var fileData = new MemoryStream(bytes))
                                             {
                                                 strErrorReturn = string.Empty;
-                                                // Only "ppt/slides/slide1.xml" is passed, so text on
-                                                // the later slides is not part of this parse.
+                                                // "ppt/slides/slide1.xml" is passed, but every slide
+                                                // under ppt/slides is read.
                                                 strReadContent = ParseDataForPptx(fileData, string.Empty, "ppt/slides/slide1.xml", ref strErrorReturn);
                                                 fileData.Dispose();
                                                 if (!string.IsNullOrEmpty(strErrorReturn))
@@ -703,10 +705,9 @@ namespace SeltaVex
                                         {
                                             if (bytes != null)
                                             {
-                                                // Cutting at the first zero byte drops the zero
-                                                // padding left in the GetBuffer array. It also ends
-                                                // the text at any zero byte inside the data, so
-                                                // UTF-16 text keeps only its first character.
+                                                // Cutting at the first zero byte ends the text at
+                                                // any zero byte inside the data, so UTF-16 text
+                                                // keeps only its first character.
                                                 byte[] aa = bytes.TakeWhile(b => b != 0x00).ToArray();
                                                 strReadContent = Encoding.UTF8.GetString(aa);
                                             }
@@ -810,7 +811,7 @@ namespace SeltaVex
                                 using (var sr = new StreamReader(ms))
                                 {
                                     ms.Seek(0, SeekOrigin.Begin);
-                                    bytes = ms.GetBuffer();
+                                    bytes = ms.ToArray();
                                     if (bytes == null)
                                     {
                                         continue;
@@ -848,19 +849,24 @@ namespace SeltaVex
                                     }
                                     strActualFileData = strActualFileData + " " + strEmailbody + " " + strSubject;
                                     // Attachment findings accumulate. Only the no-attachment path
-                                    // and non-file attachments assign strSensitiveInfo outright.
+                                    // assigns strSensitiveInfo outright.
                                     strSensitiveInfo += ObjDataDiscovery.GetSensitiveInfo(strActualFileData, ref objErrorDetail);
                                 }
                             }
+                            }
+                            else
+                            {
+                                strSensitiveInfo += ObjDataDiscovery.GetSensitiveInfo(strEmailbody + " " + strSubject, ref objErrorDetail);
                             }
                         }
                     }
                     else
                     {
-                        // Handle other item types.
+                        // Handle other item types: the body and subject findings are added to
+                        // those of earlier attachments.
                         string strCombineEmailBody = strEmailbody + " " + strSubject;
 
-                        strSensitiveInfo = ObjDataDiscovery.GetSensitiveInfo(strEmailbody, ref objErrorDetail);
+                        strSensitiveInfo += ObjDataDiscovery.GetSensitiveInfo(strCombineEmailBody, ref objErrorDetail);
 
                     }
                 }

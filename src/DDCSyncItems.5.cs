@@ -328,7 +328,7 @@ namespace SeltaVex
 
             if (!string.IsNullOrEmpty(strItemContent))
             {
-                strItemContent.Replace("</div>", " </div>");
+                strItemContent = strItemContent.Replace("</div>", " </div>");
             }
 
 
@@ -353,11 +353,11 @@ namespace SeltaVex
                     int iAttcount = item.Attachments.Count();
 
                     // Non-file attachments, such as attached items, contribute no text of their
-                    // own. The body is rescanned, and the result replaces rather than extends
+                    // own. The body and subject are rescanned, and the result extends
                     // strIndexKeyWords.
                     if (!(attachment is FileAttachment))
                     {
-                        strIndexKeyWords = ObjDataDiscovery.GetSensitiveInfo(strItemContent, ref objErrorDetail);
+                        strIndexKeyWords = strIndexKeyWords + ObjDataDiscovery.GetSensitiveInfo(strItemContent + " " + strSubject, ref objErrorDetail);
                         continue;
                     }
 
@@ -392,11 +392,15 @@ namespace SeltaVex
                         strErrorMessage = "Failed: File Attachment load due to :" + strErrorReturn;
                         DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strErrorMessage, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objMailboxFolderListWithPath.strMbName, strLastAccessTime);
                         WriteErrorLog(strErrorMessage);
+                        strIndexKeyWords = strIndexKeyWords + ObjDataDiscovery.GetSensitiveInfo(strItemContent + " " + strSubject, ref objErrorDetail);
                         continue;
                     }
                     //End :: @IDSM-Java-9
+                    // An attachment that is not read, here or for the file mask below, still has
+                    // the body and subject scanned in its place.
                     if (fileAttachment.Name.LastIndexOf('.') == -1)
                     {
+                        strIndexKeyWords = strIndexKeyWords + ObjDataDiscovery.GetSensitiveInfo(strItemContent + " " + strSubject, ref objErrorDetail);
                         GC.Collect();
                         continue;
                     }
@@ -405,7 +409,7 @@ namespace SeltaVex
                     strFileName = fileAttachment.Name;
 
                     //check for extension exist or not
-                    string strExtension2 = fileAttachment.Name.Substring(fileAttachment.Name.LastIndexOf('.'));
+                    string strExtension2 = fileAttachment.Name.Substring(fileAttachment.Name.LastIndexOf('.')).ToLowerInvariant();
                     if (string.IsNullOrEmpty(strExtension2))
                     {
                         continue;
@@ -415,12 +419,12 @@ namespace SeltaVex
                     // content is read.
                     if (IsFileTypeExecute(strExtension2) == false)
                     {
+                        strIndexKeyWords = strIndexKeyWords + ObjDataDiscovery.GetSensitiveInfo(strItemContent + " " + strSubject, ref objErrorDetail);
                         continue;
                     }
 
-                    // This list is matched case-insensitively, but the branches below use
-                    // case-sensitive ==. For example, ".DOCX" passes this test, matches no branch
-                    // and is read through the IFilter path at 746.
+                    // The extension was lower-cased above, so ".DOCX" passes this test and reaches
+                    // the ".docx" branch below.
                     if ((string.Compare(strExtension2, ".rtf", StringComparison.OrdinalIgnoreCase) == 0) ||
                         (string.Compare(strExtension2, ".docx", StringComparison.OrdinalIgnoreCase) == 0) ||
                         (string.Compare(strExtension2, ".xlsm", StringComparison.OrdinalIgnoreCase) == 0) ||
@@ -556,9 +560,9 @@ namespace SeltaVex
                         using (StreamReader reader = new StreamReader(memStream))
                         {
                             memStream.Seek(0, SeekOrigin.Begin);
-                            // GetBuffer returns the stream's whole internal array. Its length can
-                            // exceed memStream.Length, and the bytes past that point are zero.
-                            data = memStream.GetBuffer();
+                            // ToArray copies just the loaded bytes, without the unused tail of the
+                            // stream's buffer.
+                            data = memStream.ToArray();
                             if (data == null)
                             {
                                 continue;
@@ -627,6 +631,7 @@ namespace SeltaVex
                                 Bitmap bmpSource = ByteToImage(data);
 
                                 sContent = ObjOCR.OCRTesseract(bmpSource, ref objEDOCR);
+                                bmpSource?.Dispose();
                                 if (!string.IsNullOrEmpty(objEDOCR.strErrorMessage))
                                 {
                                     string strFileDetails = "";
@@ -716,8 +721,8 @@ namespace SeltaVex
                                 using (MemoryStream tempdata = new MemoryStream(data))
                                 {
                                     strErrorReturn = "";
-                                    // Only ppt/slides/slide1.xml is read, so the text comes from
-                                    // the first slide.
+                                    // Every slide under ppt/slides is read, though
+                                    // ppt/slides/slide1.xml is passed.
                                     sContent = ParseDataForPptx(tempdata, "", "ppt/slides/slide1.xml", ref strErrorReturn);
                                     tempdata.Dispose();
                                     if (!string.IsNullOrEmpty(strErrorReturn))
@@ -821,9 +826,8 @@ namespace SeltaVex
                             {
                                 if(data != null)
                                 {
-                                    // TakeWhile stops at the first zero byte. This drops the zero
-                                    // padding past the stream length. It also cuts the text at any
-                                    // zero byte inside it, as in UTF-16 text, where every ASCII
+                                    // TakeWhile stops at the first zero byte. This cuts the text at
+                                    // any zero byte inside it, as in UTF-16 text, where every ASCII
                                     // character is followed by a zero.
                                     var result = data.TakeWhile(b => b != 0).ToArray();
 
@@ -917,7 +921,7 @@ namespace SeltaVex
                         using (StreamReader reader = new StreamReader(memStream))
                         {
                             memStream.Seek(0, SeekOrigin.Begin);
-                            data = memStream.GetBuffer();
+                            data = memStream.ToArray();
                             if (data == null)
                             {
                                 continue;

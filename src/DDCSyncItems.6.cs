@@ -382,13 +382,15 @@ namespace SeltaVex
                             strErr = "Failed: File Attachment load due to :" + strErrorReturn;
                             DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strErr, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strDDCMessageID, strSubject, objMailboxFolderListWithPath.strMbName, sMessageDeliveryTime);
                             WriteErrorLog(strErr);
+                            strBody = strBody + ObjDataDiscovery.GetSensitiveInfo(strBodyText + " " + strSubject, ref objErrDetail);
                             continue;
                         }
                         
-                        // An attachment name with no '.' is not scanned at all and adds nothing to
-                        // strBody.
+                        // An attachment name with no '.' is not read. The body and subject are
+                        // scanned in its place, as they are after an attachment that fails to load.
                         if (attachment.Name.LastIndexOf('.') == -1)
                         {                            
+                            strBody = strBody + ObjDataDiscovery.GetSensitiveInfo(strBodyText + " " + strSubject, ref objErrDetail);
                             GC.Collect();
                         }
                         else
@@ -396,12 +398,9 @@ namespace SeltaVex
                             {
                                 sEmailfolderpath = "";
                                 sEmailfolderpath = attachment.Name;
-                                // strFileType includes the dot and keeps its original case, for
-                                // example ".PDF". The list below compares case-insensitively, but
-                                // the branches further down use == and are case-sensitive. An
-                                // upper-case extension therefore passes this list, matches none of
-                                // the branches, and falls through to the IFilter path.
-                                string strFileType = attachment.Name.Substring(attachment.Name.LastIndexOf('.'));
+                                // strFileType includes the dot and is lower-cased, so ".PDF" gives
+                                // ".pdf" and reaches the same branch further down as ".pdf".
+                                string strFileType = attachment.Name.Substring(attachment.Name.LastIndexOf('.')).ToLowerInvariant();
                                 if (!String.IsNullOrEmpty(strFileType))
                                 {
                                     if (String.Compare(strFileType, ".rtf", StringComparison.OrdinalIgnoreCase) == 0
@@ -539,11 +538,10 @@ namespace SeltaVex
                                         try
                                         {
                                             st.Seek(0, System.IO.SeekOrigin.Begin);
-                                            // GetBuffer returns the stream's whole internal
-                                            // buffer, which can be longer than the loaded data. It
-                                            // is never null for a MemoryStream, so the following
-                                            // continue never runs.
-                                            fbyteArray = st.GetBuffer();
+                                            // ToArray copies just the loaded bytes, without the
+                                            // unused tail of the stream's buffer. It is never null,
+                                            // so the following continue never runs.
+                                            fbyteArray = st.ToArray();
                                             if (fbyteArray == null)
                                             {
                                                 continue;
@@ -594,6 +592,7 @@ namespace SeltaVex
                                                 // failure.
                                                 Bitmap bmp = ByteToImage(fbyteArray);
                                                 strContent = ObjOCR.OCRTesseract(bmp, ref _objerr);
+                                                bmp?.Dispose();
                                                 if (!string.IsNullOrEmpty(_objerr.strErrorMessage))
                                                 {
                                                     string sAttachNameWithMsg = "";
@@ -689,9 +688,8 @@ namespace SeltaVex
                                                 using (MemoryStream _ms4 = new MemoryStream(fbyteArray))
                                                 {
                                                     strErrorReturn = "";
-                                                    // Only slide1.xml is read, so text on the second and
-                                                    // later slides of a .pptx or .pptm file is not
-                                                    // scanned.
+                                                    // slide1.xml is passed, but the text of every slide
+                                                    // of a .pptx or .pptm file is read.
                                                     strContent = ParseDataForPptx(_ms4, "", "ppt/slides/slide1.xml", ref strErrorReturn);
                                                     _ms4.Dispose();
                                                     if (!string.IsNullOrEmpty(strErrorReturn))
@@ -810,8 +808,7 @@ namespace SeltaVex
                                                 {
                                                     return b != 0x00;
                                                 }).ToArray();
-                                                // The whole byte array is decoded as ASCII,
-                                                // including any unused tail of the buffer. The
+                                                // The whole byte array is decoded as ASCII. The
                                                 // cut-down cleaned array is not used here.
                                                 strContent = System.Text.Encoding.ASCII.GetString(fbyteArray);
                                             }
@@ -885,7 +882,7 @@ namespace SeltaVex
                                         try
                                         {
                                             st.Seek(0, System.IO.SeekOrigin.Begin);
-                                            cleaned = st.GetBuffer();
+                                            cleaned = st.ToArray();
                                             if (cleaned == null)
                                             {
                                                 continue;
@@ -930,11 +927,10 @@ namespace SeltaVex
                     }
                     else
                     {
-                        // A non-file attachment, such as an attached item, assigns the body and
-                        // subject findings to strBody rather than appending them. This discards
-                        // findings already gathered from earlier file attachments.
+                        // A non-file attachment, such as an attached item, appends the body and
+                        // subject findings to strBody, after those of earlier file attachments.
                         string strBodyinner = strBodyText + " " + strSubject;
-                        strBody = ObjDataDiscovery.GetSensitiveInfo(strBodyinner, ref objErrDetail);
+                        strBody = strBody + ObjDataDiscovery.GetSensitiveInfo(strBodyinner, ref objErrDetail);
                     }
                 }
             }

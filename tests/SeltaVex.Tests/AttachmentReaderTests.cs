@@ -53,6 +53,12 @@ namespace SeltaVex.Tests
             }
         }
 
+        private static string Slide(string strText)
+        {
+            return "<p:sld xmlns:p='http://schemas.openxmlformats.org/presentationml/2006/main' xmlns:a='http://schemas.openxmlformats.org/drawingml/2006/main'><p:cSld><p:spTree><p:sp><p:txBody><a:p><a:r><a:t>"
+                + strText + "</a:t></a:r></a:p></p:txBody></p:sp></p:spTree></p:cSld></p:sld>";
+        }
+
         private static void AssertFound(string[] arrRecords, string strSubject, string strFinding)
         {
             Assert.Contains(arrRecords, r => r.Contains("<sub>" + strSubject + "</sub>") && r.Contains(strFinding));
@@ -81,6 +87,23 @@ namespace SeltaVex.Tests
             }
         }
 
+        [Theory]
+        [InlineData("All", null)]
+        [InlineData("Include Selected", new[] { "*.pdf" })]
+        [InlineData("Exclude Selected", new[] { "*.txt" })]
+        public void Sync_ReadsAnUpperCaseExtensionWithItsOwnReader(string strMode, string[] arrFileTypes)
+        {
+            using (TestStore store = new TestStore())
+            {
+                store.AddItem("Inbox", "Statement", "See PDF.", ("STATEMENT.PDF", Pdf("Account holder SSN 123-45-6789")));
+
+                store.NewSync(strMode, arrFileTypes).StartSyncFolderItems();
+
+                AssertFound(store.Records, "Statement", "<p>SSN:123-45-6789</p>");
+                Assert.Empty(store.Failures);
+            }
+        }
+
         [Fact]
         public void Sync_ReadsWordExcelPowerPointAndOpenDocumentPackages()
         {
@@ -91,8 +114,7 @@ namespace SeltaVex.Tests
                 store.AddItem("Inbox", "Excel", "Attached.", ("b.xlsx", Package(
                     ("xl/worksheets/sheet1.xml", "<worksheet xmlns='http://schemas.openxmlformats.org/spreadsheetml/2006/main'><sheetData><row><c t='s'><v>0</v></c></row></sheetData></worksheet>"),
                     ("xl/sharedStrings.xml", "<sst xmlns='http://schemas.openxmlformats.org/spreadsheetml/2006/main'><si><t>FALCON</t></si></sst>"))));
-                store.AddItem("Inbox", "Slides", "Attached.", ("c.pptx", Package(("ppt/slides/slide1.xml",
-                    "<p:sld xmlns:p='http://schemas.openxmlformats.org/presentationml/2006/main' xmlns:a='http://schemas.openxmlformats.org/drawingml/2006/main'><p:cSld><p:spTree><p:sp><p:txBody><a:p><a:r><a:t>Confidential</a:t></a:r></a:p></p:txBody></p:sp></p:spTree></p:cSld></p:sld>"))));
+                store.AddItem("Inbox", "Slides", "Attached.", ("c.pptx", Package(("ppt/slides/slide1.xml", Slide("Confidential")), ("ppt/slides/slide2.xml", Slide("SSN 111-22-3333")))));
                 store.AddItem("Inbox", "Text", "Attached.", ("d.odt", Package(("content.xml",
                     "<office:document-content xmlns:office='urn:oasis:names:tc:opendocument:xmlns:office:1.0' xmlns:text='urn:oasis:names:tc:opendocument:xmlns:text:1.0'><office:body><office:text><text:p>SSN 987-65-4321</text:p></office:text></office:body></office:document-content>"))));
 
@@ -100,7 +122,7 @@ namespace SeltaVex.Tests
 
                 AssertFound(store.Records, "Word", "<p>SSN:123-45-6789</p>");
                 AssertFound(store.Records, "Excel", "<p>Codename:FALCON</p>");
-                AssertFound(store.Records, "Slides", "<p>Confidential:Confidential</p>");
+                AssertFound(store.Records, "Slides", "<p>Confidential:Confidential</p><p>SSN:111-22-3333</p>");
                 AssertFound(store.Records, "Text", "<p>SSN:987-65-4321</p>");
             }
         }

@@ -68,6 +68,26 @@ namespace SeltaVex.Tests
             }
         }
 
+        [Theory]
+        [InlineData("All", null)]
+        [InlineData("Include Selected", new[] { "*.txt" })]
+        [InlineData("Exclude Selected", new[] { "*.csv" })]
+        public void Sync_KeepsFindingsBeforeAnAttachedItem_AndScansTheBodyBesideAnAttachmentItDoesNotRead(string strMode, string[] arrFileTypes)
+        {
+            using (TestStore store = new TestStore())
+            {
+                store.AddItem("Inbox", "Forward", "See both.", TextFile("a.txt", "SSN 123-45-6789"), ("Fwd: notes", null));
+                store.AddItem("Inbox", "Readme", "SSN 987-65-4321", TextFile("README", "notes"));
+                store.AddItem("Inbox", "Masked", "SSN 111-22-3333", TextFile("b.csv", "menu"));
+
+                store.NewSync(strMode, arrFileTypes).StartSyncFolderItems();
+
+                Assert.Contains("<sub>Forward</sub>", Assert.Single(store.Records, r => r.Contains("<p>SSN:123-45-6789</p>")));
+                Assert.Contains("<sub>Readme</sub>", Assert.Single(store.Records, r => r.Contains("<p>SSN:987-65-4321</p>")));
+                Assert.Contains("<sub>Masked</sub>", Assert.Single(store.Records, r => r.Contains("<p>SSN:111-22-3333</p>")));
+            }
+        }
+
         [Fact]
         public void Stop_RequestedBeforeTheRun_LeavesNoRecordAndIsLogged()
         {
