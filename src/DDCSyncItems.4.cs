@@ -933,9 +933,9 @@ namespace SeltaVex
                     strinternetMsgIdValue = strinternetMsgIdValue.TrimStart('<').TrimEnd('>');
                     // The placeholders map to the format arguments by index. {6}, inside <lmdt>,
                     // receives strDateTime, the current scan time. {8}, inside <lat>, receives the
-                    // delivery time.
+                    // delivery time. {3} is the subject, which the sender sets, XML-escaped.
                     string strSensitivePart = "<ps><mp>{0}</mp><lmdt>{6}</lmdt><lat>{8}</lat><srv>{1}</srv><pr>{2}</pr><sub>{3}</sub><mbn>{4}</mbn><guid>{5}</guid>";
-                    strSensitivePart = string.Format(strSensitivePart, objMailboxFolderListWithPath.strFolderPath, Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strSubject, objMailboxFolderListWithPath.strMbName, strinternetMsgIdValue, strDateTime, lmdt, strActivityDateTime);
+                    strSensitivePart = string.Format(strSensitivePart, objMailboxFolderListWithPath.strFolderPath, Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, System.Security.SecurityElement.Escape(strSubject), objMailboxFolderListWithPath.strMbName, strinternetMsgIdValue, strDateTime, lmdt, strActivityDateTime);
 
                     // The opening <ps> is replaced by a header holding the folder, server,
                     // profile, subject, mailbox and entry id, so each log line describes its own

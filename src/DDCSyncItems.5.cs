@@ -1030,10 +1030,10 @@ namespace SeltaVex
                         strMailID = strMailID.TrimStart('<').TrimEnd('>');
                         // Fields in order: folder path, scan time, delivery time, server of the
                         // first share folder, profile id, subject, mailbox name and entry id. The
-                        // values are inserted without escaping, so a subject containing markup
-                        // characters goes into the record as it is.
+                        // subject, which the sender sets, is XML-escaped, so markup characters in
+                        // it cannot add or break fields of the record.
                         string strMailEntry = "<ps><mp>{0}</mp><lmdt>{1}</lmdt><lat>{2}</lat><srv>{3}</srv><pr>{4}</pr><sub>{5}</sub><mbn>{6}</mbn><guid>{7}</guid>";
-                        strMailEntry = string.Format(strMailEntry, objMailboxFolderListWithPath.strFolderPath, strCurrentTime, strLastAccessTime, Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strSubject, objMailboxFolderListWithPath.strMbName, strMailID);
+                        strMailEntry = string.Format(strMailEntry, objMailboxFolderListWithPath.strFolderPath, strCurrentTime, strLastAccessTime, Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, System.Security.SecurityElement.Escape(strSubject), objMailboxFolderListWithPath.strMbName, strMailID);
 
                         // Replacing the opening <ps> puts the entry header in front of the
                         // paragraph list. Each record ends with a newline.

@@ -296,9 +296,8 @@ namespace SeltaVex
             strSubject = "";
             try
             {
-                // The subject has one leading '<' and one trailing '>' trimmed off. This matters
-                // because the subject is embedded unescaped in the <sub> element of the index
-                // record.
+                // The subject has one leading '<' and one trailing '>' trimmed off. It is escaped
+                // when it goes into the <sub> element of the index record.
                 strSubject = objItem.Subject.TrimStart('<').TrimEnd('>');
             }
             catch (Exception objEx)
@@ -989,11 +988,11 @@ namespace SeltaVex
                         strBody = "<ps>" + strBody + "</ps>";
                         strDDCMessageID = strDDCMessageID.TrimStart('<').TrimEnd('>');
                         // The leading <ps> of the body is replaced by this header, so the record
-                        // reads <ps><mp>…</guid> followed by the findings. Field values are
-                        // inserted without XML escaping, so a '<' or '&' in the subject or path
-                        // reaches the file as is.
+                        // reads <ps><mp>…</guid> followed by the findings. The subject, which the
+                        // sender sets, is XML-escaped, so a '<' or '&' in it cannot add or break
+                        // fields of the record.
                         string XMLFrmt = @"<ps><mp>{0}</mp><lmdt>{1}</lmdt><lat>{2}</lat><srv>{3}</srv><pr>{4}</pr><sub>{5}</sub><mbn>{6}</mbn><guid>{7}</guid>";
-                        string strXML = string.Format(XMLFrmt, objMailboxFolderListWithPath.strFolderPath, sLastIndexingTime, sMessageDeliveryTime, Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strSubject, objMailboxFolderListWithPath.strMbName, strDDCMessageID);
+                        string strXML = string.Format(XMLFrmt, objMailboxFolderListWithPath.strFolderPath, sLastIndexingTime, sMessageDeliveryTime, Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, System.Security.SecurityElement.Escape(strSubject), objMailboxFolderListWithPath.strMbName, strDDCMessageID);
                         strIDXData = strIDXData + strBody.Replace("<ps>", strXML) + Environment.NewLine;
                         ipCount++;
                     }

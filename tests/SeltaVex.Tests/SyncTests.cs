@@ -88,6 +88,22 @@ namespace SeltaVex.Tests
             }
         }
 
+        [Theory]
+        [InlineData("All")]
+        [InlineData("Include Selected")]
+        [InlineData("Exclude Selected")]
+        public void Sync_EscapesMarkupInTheSubjectOfTheRecord(string strMode)
+        {
+            using (TestStore store = new TestStore())
+            {
+                store.AddItem("Inbox", "Pay <b> & tax", "My SSN is 123-45-6789.");
+
+                store.NewSync(strMode, new[] { "*.txt" }).StartSyncFolderItems();
+
+                Assert.Contains("<sub>Pay &lt;b&gt; &amp; tax</sub>", Assert.Single(store.Records));
+            }
+        }
+
         [Fact]
         public void Stop_RequestedBeforeTheRun_LeavesNoRecordAndIsLogged()
         {
