@@ -68,9 +68,12 @@ namespace SeltaVex
                     mStream.Write(blob, 0, blob.Length);
                     mStream.Seek(0, SeekOrigin.Begin);
                     // GDI+ expects the stream to stay open for the life of a Bitmap built from it.
-                    // This stream is disposed when the using block ends, while the Bitmap is still
-                    // returned.
-                    MyImage = new System.Drawing.Bitmap(mStream);
+                    // This stream is disposed when the using block ends, so a copy that does not
+                    // depend on it is returned.
+                    using (System.Drawing.Bitmap objStreamImage = new System.Drawing.Bitmap(mStream))
+                    {
+                        MyImage = new System.Drawing.Bitmap(objStreamImage);
+                    }
                 }
 
             }
