@@ -22,7 +22,7 @@ namespace SeltaVex
         /// <summary>
         /// Returns the folders under the message-folder root, each with its mailbox name, address
         /// and backslash path. On a bind, load or search failure it returns whatever was collected
-        /// so far, and for the load and search failures it sets strErrorReturn. Clearing
+        /// so far and sets strErrorReturn. Clearing
         /// m_bIsThreadRunning stops the walk early.
         /// </summary>
         public List<MailboxFolderListWithPath> GetAllFolders(ExchangeService service, string MailboxEmailAddress, string MailboxName, ref string strErrorReturn)
@@ -72,11 +72,11 @@ namespace SeltaVex
                 }
                 catch(Exception loadex)
                 {
-                    string strerrorMessage = loadex.Message;
+                    strErrorReturn = loadex.Message;
                 }
 
-                // A failed bind is not reported through strErrorReturn. The caller just gets the
-                // list built so far.
+                // A failed bind is reported through strErrorReturn, and the caller gets the list
+                // built so far.
                 if (rootfolder == null)
                 {
                     return lstReturnFolders;

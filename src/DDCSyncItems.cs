@@ -55,7 +55,7 @@ namespace SeltaVex
         public readonly ExtendedPropertyDefinition PidTagMessageLocaleId = new ExtendedPropertyDefinition(16369, MapiPropertyType.Integer);
         public readonly ExtendedPropertyDefinition PidTagMessageRecipientMe = new ExtendedPropertyDefinition(89, MapiPropertyType.Boolean);
         public readonly ExtendedPropertyDefinition PidTagMessageSize = new ExtendedPropertyDefinition(3592, MapiPropertyType.Integer);
-        public readonly ExtendedPropertyDefinition PidTagMessageSizeExtended = new ExtendedPropertyDefinition(3592, MapiPropertyType.Integer);
+        public readonly ExtendedPropertyDefinition PidTagMessageSizeExtended = new ExtendedPropertyDefinition(3592, MapiPropertyType.Long);
         public readonly ExtendedPropertyDefinition PidTagMessageStatus = new ExtendedPropertyDefinition(3607, MapiPropertyType.Integer);
         public readonly ExtendedPropertyDefinition PidTagStoreEntryId = new ExtendedPropertyDefinition(4091, MapiPropertyType.Binary);
         public readonly ExtendedPropertyDefinition PidTagSubfolder = new ExtendedPropertyDefinition(26376, MapiPropertyType.Boolean);

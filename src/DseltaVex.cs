@@ -126,7 +126,7 @@ namespace SeltaVex
         /// <summary>
         /// Extended property definition for PR_CONTAINER_CLASS
         /// </summary>
-        private static readonly ExtendedPropertyDefinition Prop_PR_CONTAINER_CLASS = new ExtendedPropertyDefinition(0x3610, MapiPropertyType.String);
+        private static readonly ExtendedPropertyDefinition Prop_PR_CONTAINER_CLASS = new ExtendedPropertyDefinition(0x3613, MapiPropertyType.String);
 
         /// <summary>
         /// Extended property definition for PR_COMMENT
@@ -136,7 +136,7 @@ namespace SeltaVex
         /// <summary>
         /// Extended property definition for PR_CREATION_TIME
         /// </summary>
-        private static readonly ExtendedPropertyDefinition Prop_PR_CREATION_TIME = new ExtendedPropertyDefinition(0x0300, MapiPropertyType.SystemTime);
+        private static readonly ExtendedPropertyDefinition Prop_PR_CREATION_TIME = new ExtendedPropertyDefinition(0x3007, MapiPropertyType.SystemTime);
 
         /// <summary>
         /// Extended property definition for PR_LAST_MODIFICATION_TIME
@@ -172,7 +172,7 @@ namespace SeltaVex
         /// <summary>
         /// Retention property - Start date
         ///</summary>
-        private static readonly ExtendedPropertyDefinition Prop_PR_START_DATE_ETC = new ExtendedPropertyDefinition(0x3019, MapiPropertyType.Binary);
+        private static readonly ExtendedPropertyDefinition Prop_PR_START_DATE_ETC = new ExtendedPropertyDefinition(0x301B, MapiPropertyType.Binary);
 
         /// <summary>
         /// Retention property - Retention Flags
@@ -192,7 +192,7 @@ namespace SeltaVex
         /// <summary>
         /// Retention property - Retention Policy
         ///</summary>
-        private static readonly ExtendedPropertyDefinition Prop_PR_POLICY_TAG = new ExtendedPropertyDefinition(0x301B, MapiPropertyType.Binary);
+        private static readonly ExtendedPropertyDefinition Prop_PR_POLICY_TAG = new ExtendedPropertyDefinition(0x3019, MapiPropertyType.Binary);
 
         private static readonly ExtendedPropertyDefinition Prop_PR_ARCHIVE_TAG = new ExtendedPropertyDefinition(0x3018, MapiPropertyType.Binary);
         private static readonly ExtendedPropertyDefinition Prop_PR_ARCHIVE_PERIOD = new ExtendedPropertyDefinition(0x301E, MapiPropertyType.Integer);
@@ -208,7 +208,7 @@ namespace SeltaVex
 
         /// <summary>
         /// Pages through every item change of one folder and scans each item. Any exception ends
-        /// the whole sync silently, with no log entry.
+        /// the folder's sync and is logged.
         /// </summary>
         public void ItemsSyncWithFolderID(Microsoft.Exchange.WebServices.Data.ExchangeService service, Microsoft.Exchange.WebServices.Data.FolderId objFolderId, DDCSharedFiles.ExchangeMailboxes objList)
         {
@@ -289,6 +289,7 @@ namespace SeltaVex
             catch (Exception ex)
             {
                 string Message = ex.Message;
+                WriteErrorLog("Exception : " + Message);
             }
         }
 
