@@ -111,7 +111,7 @@ namespace SeltaVex
             DDEngine.ErrorDetail objErrorDetail = new DDEngine.ErrorDetail();
             try
             {
-                // Angle brackets are stripped from the message id here. The same is done at 882
+                // Angle brackets are stripped from the message id here. The same is done again
                 // before the id goes into the record.
                 item.TryGetProperty(PidTagInternetMessageId, out strMailID);
                 strMailID = strMailID.TrimStart('<').TrimEnd('>');
@@ -155,7 +155,7 @@ namespace SeltaVex
             }
 
             // If the typed lookup found nothing, the loaded extended properties are searched by
-            // the name "PCHK". This covers the fallback bind at 73, which did not request the
+            // the name "PCHK". This covers the fallback bind above, which did not request the
             // property explicitly. Only the first match is used.
             if (string.IsNullOrEmpty(strEmailFolderPath))
             {
@@ -215,7 +215,7 @@ namespace SeltaVex
             try
             {
                 // strTagValue is the keyword tag written by the previous scan. It is compared with
-                // the new result at 847 to decide whether anything needs updating.
+                // the new result further down to decide whether anything needs updating.
                 item.TryGetProperty(exPropDef, out strTagValue);
                 if (string.IsNullOrEmpty(strTagValue))
                 {
@@ -385,7 +385,6 @@ namespace SeltaVex
                         // attachment is skipped.
                         fileAttachment.Load(memStream);
                     }
-                    //Begin :: @IDSM-Java-9
                     catch (Exception e)
                     {
                         strErrorReturn = e.Message;
@@ -395,7 +394,6 @@ namespace SeltaVex
                         strIndexKeyWords = strIndexKeyWords + ObjDataDiscovery.GetSensitiveInfo(strItemContent + " " + strSubject, ref objErrorDetail);
                         continue;
                     }
-                    //End :: @IDSM-Java-9
                     // An attachment that is not read, here or for the file mask below, still has
                     // the body and subject scanned in its place.
                     if (fileAttachment.Name.LastIndexOf('.') == -1)
@@ -1047,7 +1045,7 @@ namespace SeltaVex
                 {
                     try
                     {
-                        // The new keyword tag is what the unchanged-result check at 847 compares
+                        // The new keyword tag is what the unchanged-result check compares
                         // on the next run.
                         item.SetExtendedProperty(exPropDef, strIndexKeyWords);
                     }
