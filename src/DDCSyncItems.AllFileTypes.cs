@@ -1059,7 +1059,7 @@ namespace SeltaVex
                     // The append is tried up to three times, pausing one second after each
                     // IOException. If all three attempts fail, the record is dropped without any
                     // log entry.
-                    for (int i = 1; i <= 3; i++)
+                    for (int i = 1; i <= Macro.NumberOfRetries; i++)
                     {
                         try
                         {
@@ -1075,7 +1075,7 @@ namespace SeltaVex
                         }
                         catch (IOException ioEx)
                         {
-                            Thread.Sleep(1000);
+                            Thread.Sleep(Macro.DelayOnRetry);
                             string dummy = ioEx.Message;
                             continue;
                         }

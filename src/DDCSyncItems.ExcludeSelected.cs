@@ -1004,7 +1004,7 @@ namespace SeltaVex
                 {
                     // The log write is tried up to three times, with a one-second pause after each
                     // IOException. If all three attempts fail, the content is not written.
-                    for (int ErrorLogLoop = 1; ErrorLogLoop <= 3; ErrorLogLoop++)
+                    for (int ErrorLogLoop = 1; ErrorLogLoop <= Macro.NumberOfRetries; ErrorLogLoop++)
                     {
                         try
                         {
@@ -1019,7 +1019,7 @@ namespace SeltaVex
                         }
                         catch (System.IO.IOException ex)
                         {
-                            Thread.Sleep(1000);
+                            Thread.Sleep(Macro.DelayOnRetry);
                             string strError = ex.Message;
                             continue;
                         }

@@ -338,7 +338,7 @@ namespace SeltaVex
                 // The write is tried at most three times, one second apart, and only on
                 // IOException. Each retry uses a fresh tick-based file name. If all three attempts
                 // fail, the record is lost and only the log entry remains.
-                for (int i = 1; i <= 3; i++)
+                for (int i = 1; i <= Macro.NumberOfRetries; i++)
                 {
                     try
                     {
@@ -347,7 +347,7 @@ namespace SeltaVex
                     }
                     catch (IOException ioerrror)
                     {
-                        System.Threading.Thread.Sleep(1000);
+                        System.Threading.Thread.Sleep(Macro.DelayOnRetry);
                         WriteErrorLog("Function Name : DumpExchError , Error :" + ioerrror.Message);
                         continue;
                     }

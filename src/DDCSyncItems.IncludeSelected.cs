@@ -1099,7 +1099,7 @@ namespace SeltaVex
                     // The write is tried up to three times, one second apart, and only on
                     // IOException. Any other exception leaves the method. After three failures the
                     // record is lost.
-                    for (int iFileRetry = 1; iFileRetry <= 3; iFileRetry++)
+                    for (int iFileRetry = 1; iFileRetry <= Macro.NumberOfRetries; iFileRetry++)
                     {
                         try
                         {
@@ -1114,7 +1114,7 @@ namespace SeltaVex
                         }
                         catch (IOException ex)
                         {
-                            Thread.Sleep(1000);
+                            Thread.Sleep(Macro.DelayOnRetry);
                             string errMsg = ex.Message;
                             continue;
                         }
