@@ -282,7 +282,6 @@ namespace SeltaVex
                 WriteErrorLog("Failed: TryGetProperty for datatime due to: " + strErrorReturn);
             }
 
-            var tzExchanges = service.TimeZone;
 
 
             // The skip decision uses the stored checksum and folder path, compared with the
@@ -358,7 +357,6 @@ namespace SeltaVex
                         WriteErrorLog("Break due to Stop Sync for OTF");
                         break;
                     }
-                    int iAttachmentCount = objItem.Attachments.Count();                    
                     if (attachment is FileAttachment)
                     {
                         if (m_bIsThreadRunning == false)
@@ -617,7 +615,7 @@ namespace SeltaVex
                                                     // The page count is read but is not used afterwards.
                                                     // GetTextFromPDF works from the byte array, not from
                                                     // _ms2.
-                                                    int numberOfPdfPages = ObjOCR.getNumberOfPdfPages(_ms2);
+                                                    ObjOCR.getNumberOfPdfPages(_ms2);
                                                     ObjDDCRead.GetTextFromPDF(fbyteArray, ref strContent, ref str_error, m_bIsThreadRunning);
                                                     if (!string.IsNullOrEmpty(str_error))
                                                     {
@@ -657,10 +655,6 @@ namespace SeltaVex
                                                     if (string.IsNullOrEmpty(strContent) && strFileType == ".xls")
                                                     {
                                                         strErrorReturn = "";
-                                                        byte[] cleaned = fbyteArray.TakeWhile(delegate (byte b)
-                                                        {
-                                                            return b != 0x00;
-                                                        }).ToArray();
                                                         strContent = System.Text.Encoding.ASCII.GetString(fbyteArray);
                                                     }
                                                     _ms3.Dispose();
@@ -803,12 +797,7 @@ namespace SeltaVex
                                             }
                                             else if (strFileType == ".rtf" || strFileType == ".log" || strFileType == ".doc" || strFileType == ".mht" || strFileType == ".csv" || strFileType == ".xml" || strFileType == ".dat" || strFileType == ".css" || strFileType == ".ini" || strFileType == ".cxx" || strFileType == ".sln" || strFileType == ".udt" || strFileType == ".user" || strFileType == ".vbproj" || strFileType == ".vspscc" || strFileType == ".vsscc" || strFileType == ".vssscc" || strFileType == ".xsl" || strFileType == ".ascx" || strFileType == ".asm" || strFileType == ".asp" || strFileType == ".aspx" || strFileType == ".bas" || strFileType == ".bat" || strFileType == ".c" || strFileType == ".cls" || strFileType == ".cmd" || strFileType == ".cpp" || strFileType == ".cs" || strFileType == ".csproj" || strFileType == ".def" || strFileType == ".dic" || strFileType == ".dot" || strFileType == ".h" || strFileType == ".hhc" || strFileType == ".hpp" || strFileType == ".hta" || strFileType == ".htm" || strFileType == ".htt" || strFileType == ".htw" || strFileType == ".htx" || strFileType == ".hxx" || strFileType == ".ics" || strFileType == ".idl" || strFileType == ".inc" || strFileType == ".inl" || strFileType == ".jav" || strFileType == ".java" || strFileType == ".js" || strFileType == ".lst" || strFileType == ".mhtml" || strFileType == ".one" || strFileType == ".pl" || strFileType == ".pps" || strFileType == ".reg" || strFileType == ".resx" || strFileType == ".viw" || strFileType == ".vsx" || strFileType == ".vtx" || strFileType == ".wri" || strFileType == ".wtx" || strFileType == ".xlb" || strFileType == ".xlc" || strFileType == ".xslt" || strFileType == ".dif" || strFileType == ".pages" || strFileType == ".wpd" || strFileType == ".wps" || strFileType == ".tex" || strFileType == ".wks" || strFileType == ".rgs" || strFileType == ".scc" || strFileType == ".shtm" || strFileType == ".shtml" || strFileType == ".vdx" || strFileType == ".rc" || strFileType == ".udl" || strFileType == ".vbs" || strFileType == ".usr" || strFileType == ".html")
                                             {
-                                                byte[] cleaned = fbyteArray.TakeWhile(delegate (byte b)
-                                                {
-                                                    return b != 0x00;
-                                                }).ToArray();
-                                                // The whole byte array is decoded as ASCII. The
-                                                // cut-down cleaned array is not used here.
+                                                // The whole byte array is decoded as ASCII.
                                                 strContent = System.Text.Encoding.ASCII.GetString(fbyteArray);
                                             }
                                             else

@@ -302,7 +302,6 @@ namespace SeltaVex
                 WriteErrorLog("Failed: TryGetProperty for datatime due to: " + strErrorReturn);
             }
 
-            var item_time_zone = service.TimeZone;
 
             // A true result ends processing before the body or attachments are read. This is what
             // keeps items already tagged under the current profile from being rescanned.
@@ -379,7 +378,6 @@ namespace SeltaVex
                         WriteErrorLog("Break due to Stop Sync for OTF");
                         break;
                     }
-                    int result = item.Attachments.Count<Attachment>();
 
                     if (attachment is FileAttachment)
                     {
@@ -570,7 +568,6 @@ namespace SeltaVex
                                                 if (string.IsNullOrEmpty(strReadContent) && strExtension == ".xls")
                                                 {
                                                     strErrorReturn = string.Empty;
-                                                    byte[] aa1 = bytes.TakeWhile(b => b != 0x00).ToArray();
                                                     strReadContent = Encoding.ASCII.GetString(bytes);
                                                 }
                                                 fileData.Dispose();
@@ -734,8 +731,6 @@ namespace SeltaVex
                                             strExtension == ".shtm" || strExtension == ".shtml" || strExtension == ".vdx" || strExtension == ".rc" ||
                                             strExtension == ".udl" || strExtension == ".vbs" || strExtension == ".usr" || strExtension == ".html")
                                         {
-                                            byte[] aa = bytes.TakeWhile(b => b != 0x00).ToArray();
-
                                             strReadContent = Encoding.ASCII.GetString(bytes);
                                         }
                                         else

@@ -350,7 +350,6 @@ namespace SeltaVex
                         WriteErrorLog("Break due to Stop Sync for OTF");
                         break;
                     }
-                    int iAttcount = item.Attachments.Count();
 
                     // Non-file attachments, such as attached items, contribute no text of their
                     // own. The body and subject are rescanned, and the result extends
@@ -690,8 +689,6 @@ namespace SeltaVex
                                     {
                                         strErrorReturn = "";
 
-                                        var result = data.TakeWhile(b => b != 0).ToArray();
-
                                         sContent = Encoding.ASCII.GetString(data);
                                     }
 
@@ -849,8 +846,6 @@ namespace SeltaVex
                                 || strExtension2 == ".scc" || strExtension2 == ".shtm" || strExtension2 == ".shtml" || strExtension2 == ".vdx" || strExtension2 == ".rc"
                                 || strExtension2 == ".udl" || strExtension2 == ".vbs" || strExtension2 == ".usr" || strExtension2 == ".html")
                             {
-                                var result = data.TakeWhile(b => b != 0).ToArray();
-
                                 // These formats are decoded straight from the bytes as ASCII.
                                 // Characters outside ASCII become '?'.
                                 sContent = Encoding.ASCII.GetString(data);

@@ -125,7 +125,6 @@ namespace SeltaVex
                         {
                             xmlreader.XmlResolver = null;
                             System.Xml.Linq.XDocument xdoc = System.Xml.Linq.XDocument.Load(xmlreader, System.Xml.Linq.LoadOptions.SetBaseUri);
-                            string strInternalFooterText = xdoc.Root.Value;
 
                             // Text runs in slides are "t" elements in the DrawingML namespace, not
                             // the namespace of the slide root.
