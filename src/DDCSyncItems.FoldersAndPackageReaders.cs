@@ -49,19 +49,17 @@ namespace SeltaVex
                     break;
                 }
                 strPath = MailboxEmailAddress;
-                ExtendedPropertyDefinition myPropertyDefinition = new ExtendedPropertyDefinition(Convert.ToInt32("0x10f4", 16), MapiPropertyType.Boolean);
-
                 // The view asks for pageSize items starting at offset, and offset grows by
                 // pageSize, so the pages neither overlap nor leave a gap.
                 FolderView folderview = new FolderView(pageSize, offset);
 
-                folderview.PropertySet = new PropertySet(myPropertyDefinition, FolderSchema.DisplayName, FolderSchema.Id, FolderSchema.ChildFolderCount, FolderSchema.TotalCount, FolderSchema.ParentFolderId);
+                folderview.PropertySet = new PropertySet(PidTagAttributeHidden, FolderSchema.DisplayName, FolderSchema.Id, FolderSchema.ChildFolderCount, FolderSchema.TotalCount, FolderSchema.ParentFolderId);
 
                 List<SearchFilter> lstsearchfilter = new List<SearchFilter>();
 
                 // Only folders whose value for this extended property is false are returned, and
                 // the collection joins its single filter with And.
-                lstsearchfilter.Add(new SearchFilter.IsEqualTo(myPropertyDefinition, false));
+                lstsearchfilter.Add(new SearchFilter.IsEqualTo(PidTagAttributeHidden, false));
 
                 SearchFilter searchFilter = new SearchFilter.SearchFilterCollection(LogicalOperator.And, lstsearchfilter.ToArray());
 
@@ -260,14 +258,11 @@ namespace SeltaVex
         {
             try
             {
-                ExtendedPropertyDefinition PidTagDisplayName = new ExtendedPropertyDefinition(0x66B5, MapiPropertyType.String);
-                ExtendedPropertyDefinition PR_SUBFOLDERS = new ExtendedPropertyDefinition(0x10F4, MapiPropertyType.Boolean);
-              
-                PropertySet propSet = new PropertySet(BasePropertySet.FirstClassProperties, PidTagDisplayName, PR_SUBFOLDERS);
+                PropertySet propSet = new PropertySet(BasePropertySet.FirstClassProperties, Prop_FolderPath, Prop_PR_ATTR_HIDDEN);
                 Folder fd = Folder.Bind(service, folderId, propSet);
 
                 string strOriginalName = null;
-                fd.TryGetProperty(PidTagDisplayName, out strOriginalName);
+                fd.TryGetProperty(Prop_FolderPath, out strOriginalName);
 
                 // Spaces are stripped and the name is lower-cased so that "Recoverable Items
                 // Deletions" style names match the enum name. A null property value makes Replace
@@ -276,9 +271,9 @@ namespace SeltaVex
                 string normalizedNameLowerInvariant = normalizedName.ToLower();
 
                 string strWellKnownFolderName = WellKnownFolderName.RecoverableItemsDeletions.ToString();
-                string strJunkEmailNameToLower = strWellKnownFolderName.ToLower();
+                string strRecoverableItemsNameToLower = strWellKnownFolderName.ToLower();
 
-                if (string.Equals(strJunkEmailNameToLower, normalizedNameLowerInvariant, StringComparison.InvariantCultureIgnoreCase) == true)                                                                        
+                if (string.Equals(strRecoverableItemsNameToLower, normalizedNameLowerInvariant, StringComparison.InvariantCultureIgnoreCase) == true)                                                                        
                 {
                     // The hidden flag is only ever set to true here, never cleared, so an earlier
                     // true value on the object survives.
@@ -286,7 +281,7 @@ namespace SeltaVex
                 }
 
                 bool bIsFolderHidden = false;
-                fd.TryGetProperty(PR_SUBFOLDERS, out bIsFolderHidden);
+                fd.TryGetProperty(Prop_PR_ATTR_HIDDEN, out bIsFolderHidden);
                 
                 if(bIsFolderHidden == true)
                 {
@@ -299,8 +294,8 @@ namespace SeltaVex
                 // "FE-FF" pair is replaced with "5C-00", the dashes are removed, and the bytes are
                 // decoded back. The hex split only stays aligned because every byte prints as
                 // exactly two digits.
-                string SilentString = System.Text.Encoding.Unicode.GetString(this.HexStringToByteArray(BitConverter.ToString(System.Text.Encoding.Unicode.GetBytes(strOriginalName)).Replace("FE-FF", "5C-00").Replace("-", "")));
-                objExchangeEventMbList.strFolderPath = objExchangeEventMbList.strMbEmailId + SilentString;
+                string strFolderPathFromRoot = System.Text.Encoding.Unicode.GetString(this.HexStringToByteArray(BitConverter.ToString(System.Text.Encoding.Unicode.GetBytes(strOriginalName)).Replace("FE-FF", "5C-00").Replace("-", "")));
+                objExchangeEventMbList.strFolderPath = objExchangeEventMbList.strMbEmailId + strFolderPathFromRoot;
                 // The skip path uses the plain display name with a backslash, unlike
                 // strFolderPath, which is built from the rewritten original name.
                 objExchangeEventMbList.strSkipFolderPath = objExchangeEventMbList.strMbEmailId + @"\" + fd.DisplayName;

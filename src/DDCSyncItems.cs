@@ -273,15 +273,9 @@ namespace SeltaVex
                                 break;
                             }
 
-                            ExtendedPropertyDefinition pipFolderHierarchy = new ExtendedPropertyDefinition(26293, MapiPropertyType.String);
-                            // The hidden flag is rebuilt from the tag of PidTagAttributeHidden so
-                            // it can be requested together with the hierarchy property in one
-                            // bind.
-                            ExtendedPropertyDefinition pidTagAttributeHidden = new ExtendedPropertyDefinition(PidTagAttributeHidden.Tag, PidTagAttributeHidden.DataType);
-
                             PropertySet propPropertySet = new PropertySet(BasePropertySet.FirstClassProperties);
-                            propPropertySet.Add(pipFolderHierarchy);
-                            propPropertySet.Add(pidTagAttributeHidden);
+                            propPropertySet.Add(Prop_FolderPath);
+                            propPropertySet.Add(PidTagAttributeHidden);
 
 
                             try
@@ -295,7 +289,7 @@ namespace SeltaVex
                                 // If the folder does not carry the hidden attribute,
                                 // TryGetProperty leaves the value false, so the folder is treated
                                 // as visible and synced.
-                                PfolderProperties.TryGetProperty<bool>(pidTagAttributeHidden, out isFolderHidden);
+                                PfolderProperties.TryGetProperty<bool>(PidTagAttributeHidden, out isFolderHidden);
                                 if (!isFolderHidden)
                                 {
                                     ItemsSyncWithFolderID(Service, pFolderChange.FolderId, objExchangeMailboxes);
@@ -316,7 +310,7 @@ namespace SeltaVex
         /// first 100 matches are read, because the result is not paged. On any error, the names
         /// gathered so far, or an empty list, are returned.
         /// </summary>
-        private List<string> FindHiddenFolders(ExchangeService service, Folder folderId)
+        private List<string> FindHiddenFolders(ExchangeService service, Folder parentFolder)
         {
 
             List<string> ListFolderNames = new List<string>();
@@ -332,7 +326,7 @@ namespace SeltaVex
                 view.Traversal = Microsoft.Exchange.WebServices.Data.FolderTraversal.Deep;
 
                 // Search for all folders that are marked as hidden.
-               FindFoldersResults findResults = service.FindFolders(folderId.Id, new SearchFilter.IsEqualTo(hiddenFolderProp, true), view);
+               FindFoldersResults findResults = service.FindFolders(parentFolder.Id, new SearchFilter.IsEqualTo(hiddenFolderProp, true), view);
 
                 foreach (Folder folder in findResults)
                 {

@@ -217,7 +217,7 @@ namespace SeltaVex
          
                 // An empty sync state asks the server to start from the beginning of the folder.
                 string strNextPageState = "";
-                String DocSignature = "";
+                String strErrorReturn = "";
                 ExchangeEventMbList ObjExchangeEventMbList = new ExchangeEventMbList();
                 ObjExchangeEventMbList.strMbName = objList.Name;
                 ObjExchangeEventMbList.strMbEmailId = objList.PrimarySmtpAddress;
@@ -263,15 +263,15 @@ namespace SeltaVex
                             //Saves items in DB
                             if (m_bAllFileType)
                             {
-                                GetItemsForDB(service, objItemID, ObjExchangeEventMbList, ref DocSignature, m_ObjDataDiscovery, m_Objprofile);
+                                GetItemsForDB(service, objItemID, ObjExchangeEventMbList, ref strErrorReturn, m_ObjDataDiscovery, m_Objprofile);
                             }
                             else if (m_bIncludeFileType)
                             {
-                                GetItemsForDBForInclude(service, objItemID, ObjExchangeEventMbList, ref DocSignature, m_ObjDataDiscovery, m_Objprofile);
+                                GetItemsForDBForInclude(service, objItemID, ObjExchangeEventMbList, ref strErrorReturn, m_ObjDataDiscovery, m_Objprofile);
                             }
                             else
                             {
-                                GetItemsForDBForExclude(service, objItemID, ObjExchangeEventMbList, ref DocSignature, m_ObjDataDiscovery, m_Objprofile);
+                                GetItemsForDBForExclude(service, objItemID, ObjExchangeEventMbList, ref strErrorReturn, m_ObjDataDiscovery, m_Objprofile);
                             }
                         }
 
