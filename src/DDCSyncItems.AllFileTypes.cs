@@ -30,18 +30,18 @@ namespace SeltaVex
         /// equal the new ones. strErrorReturn is overwritten by each failing step, so on return it
         /// holds only the last error message.
         /// </summary>
-        private void GetItemsForDB(ExchangeService service, ItemId itemId, DDCSharedFiles.ExchangeEventMbList objMailboxFolderListWithPath, ref string strErrorReturn,DataDiscovery ObjDataDiscovery, Profile Objprofile)
+        private void GetItemsForDB(ExchangeService service, ItemId itemId, DDCSharedFiles.ExchangeEventMbList objExchangeEventMbList, ref string strErrorReturn,DataDiscovery ObjDataDiscovery, Profile Objprofile)
         {
-            if (objMailboxFolderListWithPath.bIsFolderHidden)
+            if (objExchangeEventMbList.bIsFolderHidden)
                 return;            
-            if (string.IsNullOrEmpty(objMailboxFolderListWithPath.strFolderName) || string.IsNullOrEmpty(objMailboxFolderListWithPath.strFolderPath) || string.IsNullOrEmpty(objMailboxFolderListWithPath.strSkipFolderPath))
+            if (string.IsNullOrEmpty(objExchangeEventMbList.strFolderName) || string.IsNullOrEmpty(objExchangeEventMbList.strFolderPath) || string.IsNullOrEmpty(objExchangeEventMbList.strSkipFolderPath))
                 return;
             // The outbox and drafts folders are skipped only when the skip path is the folder's
             // own path. An outbox or drafts folder at any other path is scanned like any other
             // folder.
-            if (objMailboxFolderListWithPath.strFolderName.Equals("outbox", StringComparison.InvariantCultureIgnoreCase) || objMailboxFolderListWithPath.strFolderName.Equals("drafts", StringComparison.InvariantCultureIgnoreCase))
+            if (objExchangeEventMbList.strFolderName.Equals("outbox", StringComparison.InvariantCultureIgnoreCase) || objExchangeEventMbList.strFolderName.Equals("drafts", StringComparison.InvariantCultureIgnoreCase))
             {
-                if (objMailboxFolderListWithPath.strSkipFolderPath.Equals(objMailboxFolderListWithPath.strFolderPath, StringComparison.InvariantCultureIgnoreCase))
+                if (objExchangeEventMbList.strSkipFolderPath.Equals(objExchangeEventMbList.strFolderPath, StringComparison.InvariantCultureIgnoreCase))
                     return;
             }
             int ipCount = 0;
@@ -287,7 +287,7 @@ namespace SeltaVex
             // The skip decision uses the stored checksum and folder path, compared with the
             // current ones. It runs before any body or attachment is read, so unchanged items cost
             // only the bind.
-            if (CheckItemIsIncrement(strEmailId, m_strProfilechecksum, sEmailfolderpath_ddc, objMailboxFolderListWithPath.strFolderPath))
+            if (CheckItemIsIncrement(strEmailId, m_strProfilechecksum, sEmailfolderpath_ddc, objExchangeEventMbList.strFolderPath))
             {
                 return;
             }
@@ -326,7 +326,7 @@ namespace SeltaVex
                 WriteErrorLog(strErr);
                 // Sharefolders[0] is indexed directly on every error path and in the index record,
                 // so the profile must contain at least one share folder.
-                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strErr, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strDDCMessageID, strSubject, objMailboxFolderListWithPath.strMbName, sMessageDeliveryTime);
+                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErr, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strDDCMessageID, strSubject, objExchangeEventMbList.strMbName, sMessageDeliveryTime);
             }
 
             if (!string.IsNullOrEmpty(strBodyText))
@@ -377,7 +377,7 @@ namespace SeltaVex
                             strErrorReturn= exatt.Message;
                             string strErr = "";
                             strErr = "Failed: File Attachment load due to :" + strErrorReturn;
-                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strErr, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strDDCMessageID, strSubject, objMailboxFolderListWithPath.strMbName, sMessageDeliveryTime);
+                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErr, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strDDCMessageID, strSubject, objExchangeEventMbList.strMbName, sMessageDeliveryTime);
                             WriteErrorLog(strErr);
                             strBody = strBody + ObjDataDiscovery.GetSensitiveInfo(strBodyText + " " + strSubject, ref objErrDetail);
                             continue;
@@ -574,7 +574,7 @@ namespace SeltaVex
                                                             strErrOut = "Failed : " + sAttachNameWithMsg + " due to error : " + strErrorReturn;
                                                         }
                                                         WriteErrorLog(strErrOut);                                                        
-                                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strErrOut, DateTime.Now, "low",Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strDDCMessageID, strSubject, objMailboxFolderListWithPath.strMbName, sMessageDeliveryTime);
+                                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrOut, DateTime.Now, "low",Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strDDCMessageID, strSubject, objExchangeEventMbList.strMbName, sMessageDeliveryTime);
                                                     }
                                                 }
                                             }
@@ -604,7 +604,7 @@ namespace SeltaVex
                                                         strErrOut = "Failed : " + sAttachNameWithMsg + " due to error : " + _objerr.strErrorMessage;
                                                     }
                                                     WriteErrorLog(strErrOut);
-                                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strErrOut, DateTime.Now, "low",Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strDDCMessageID, strSubject, objMailboxFolderListWithPath.strMbName, sMessageDeliveryTime);
+                                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrOut, DateTime.Now, "low",Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strDDCMessageID, strSubject, objExchangeEventMbList.strMbName, sMessageDeliveryTime);
                                                 }
                                             }
                                             else if (strFileType == ".pdf")
@@ -634,7 +634,7 @@ namespace SeltaVex
                                                         // other branches log the composed message. The
                                                         // DumpExchError call still receives strErrOut.
                                                         WriteErrorLog(str_error);
-                                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strErrOut, DateTime.Now, "low",Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strDDCMessageID, strSubject, objMailboxFolderListWithPath.strMbName, sMessageDeliveryTime);
+                                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrOut, DateTime.Now, "low",Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strDDCMessageID, strSubject, objExchangeEventMbList.strMbName, sMessageDeliveryTime);
                                                     }
                                                 }
                                             }
@@ -672,7 +672,7 @@ namespace SeltaVex
                                                             strErrOut = "Failed : " + sAttachNameWithMsg + " due to error : " + strErrorReturn;
                                                         }
                                                         WriteErrorLog(strErrOut);                                                        
-                                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strErrOut, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strDDCMessageID, strSubject, objMailboxFolderListWithPath.strMbName, sMessageDeliveryTime);
+                                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrOut, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strDDCMessageID, strSubject, objExchangeEventMbList.strMbName, sMessageDeliveryTime);
                                                     }
                                                 }
                                             }
@@ -699,7 +699,7 @@ namespace SeltaVex
                                                             strErrOut = "Failed : " + sAttachNameWithMsg + " due to error : " + strErrorReturn;
                                                         }
                                                         WriteErrorLog(strErrOut);
-                                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strErrOut, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strDDCMessageID, strSubject, objMailboxFolderListWithPath.strMbName, sMessageDeliveryTime);
+                                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrOut, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strDDCMessageID, strSubject, objExchangeEventMbList.strMbName, sMessageDeliveryTime);
                                                     }
                                                 }
                                             }
@@ -724,7 +724,7 @@ namespace SeltaVex
                                                             strErrOut = "Failed : " + sAttachNameWithMsg + " due to error : " + strErrorReturn;
                                                         }
                                                         WriteErrorLog(strErrOut);                                                        
-                                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strErrOut, DateTime.Now, "low",Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strDDCMessageID, strSubject, objMailboxFolderListWithPath.strMbName, sMessageDeliveryTime);
+                                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrOut, DateTime.Now, "low",Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strDDCMessageID, strSubject, objExchangeEventMbList.strMbName, sMessageDeliveryTime);
                                                     }
                                                 }
                                             }
@@ -749,7 +749,7 @@ namespace SeltaVex
                                                             strErrOut = "Failed : " + sAttachNameWithMsg + " due to error : " + strErrorReturn;
                                                         }
                                                         WriteErrorLog(strErrOut);                                                        
-                                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strErrOut, DateTime.Now, "low",Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strDDCMessageID, strSubject, objMailboxFolderListWithPath.strMbName, sMessageDeliveryTime);
+                                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrOut, DateTime.Now, "low",Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strDDCMessageID, strSubject, objExchangeEventMbList.strMbName, sMessageDeliveryTime);
                                                     }
 
                                                 }
@@ -775,7 +775,7 @@ namespace SeltaVex
                                                             strErrOut = "Failed : " + sAttachNameWithMsg + " due to error : " + strErrorReturn;
                                                         }
                                                         WriteErrorLog(strErrOut);                                                        
-                                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strErrOut, DateTime.Now, "low",Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strDDCMessageID, strSubject, objMailboxFolderListWithPath.strMbName, sMessageDeliveryTime);
+                                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrOut, DateTime.Now, "low",Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strDDCMessageID, strSubject, objExchangeEventMbList.strMbName, sMessageDeliveryTime);
                                                     }
                                                 }
                                             }
@@ -826,7 +826,7 @@ namespace SeltaVex
                                                         strErrOut = "Failed : " + sAttachNameWithMsg + " due to error : " + strErrorReturn;
                                                     }
                                                     WriteErrorLog(strErrOut);
-                                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strErrOut, DateTime.Now, "low",Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strDDCMessageID, strSubject, objMailboxFolderListWithPath.strMbName, sMessageDeliveryTime);
+                                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrOut, DateTime.Now, "low",Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strDDCMessageID, strSubject, objExchangeEventMbList.strMbName, sMessageDeliveryTime);
                                                 }
                                                 if (File.Exists(strFilePathWrite))
                                                 {
@@ -895,7 +895,7 @@ namespace SeltaVex
                                                     strErrOut = "Failed : " + sAttachNameWithMsg + " due to error : " + strErrorReturn;
                                                 }
                                                 WriteErrorLog(strErrOut);                                                
-                                                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strErrOut, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strDDCMessageID, strSubject, objMailboxFolderListWithPath.strMbName, sMessageDeliveryTime);
+                                                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrOut, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strDDCMessageID, strSubject, objExchangeEventMbList.strMbName, sMessageDeliveryTime);
                                             }
                                             if (File.Exists(strFilePathWrite))
                                             {
@@ -981,7 +981,7 @@ namespace SeltaVex
                         // sender sets, is XML-escaped, so a '<' or '&' in it cannot add or break
                         // fields of the record.
                         string XMLFrmt = @"<ps><mp>{0}</mp><lmdt>{1}</lmdt><lat>{2}</lat><srv>{3}</srv><pr>{4}</pr><sub>{5}</sub><mbn>{6}</mbn><guid>{7}</guid>";
-                        string strXML = string.Format(XMLFrmt, objMailboxFolderListWithPath.strFolderPath, sLastIndexingTime, sMessageDeliveryTime, Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, System.Security.SecurityElement.Escape(strSubject), objMailboxFolderListWithPath.strMbName, strDDCMessageID);
+                        string strXML = string.Format(XMLFrmt, objExchangeEventMbList.strFolderPath, sLastIndexingTime, sMessageDeliveryTime, Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, System.Security.SecurityElement.Escape(strSubject), objExchangeEventMbList.strMbName, strDDCMessageID);
                         strIDXData = strIDXData + strBody.Replace("<ps>", strXML) + Environment.NewLine;
                         ipCount++;
                     }
@@ -1002,11 +1002,11 @@ namespace SeltaVex
                     }
                 }
 
-                if (!string.IsNullOrEmpty(objMailboxFolderListWithPath.strFolderPath))
+                if (!string.IsNullOrEmpty(objExchangeEventMbList.strFolderPath))
                 {
                     try
                     {
-                        objItem.SetExtendedProperty(property3, objMailboxFolderListWithPath.strFolderPath);
+                        objItem.SetExtendedProperty(property3, objExchangeEventMbList.strFolderPath);
                     }
                     catch(Exception objEx)
                     {

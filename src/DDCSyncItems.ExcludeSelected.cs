@@ -36,23 +36,23 @@ namespace SeltaVex
         /// the last error message seen; it does not signal failure, because most errors are
         /// recorded there and processing then continues.
         /// </summary>
-        private void GetItemsForDBForExclude(ExchangeService service, ItemId itemId, ExchangeEventMbList objMailboxFolderListWithPath, ref string strErrorReturn, DataDiscovery ObjDataDiscovery, Profile Objprofile)
+        private void GetItemsForDBForExclude(ExchangeService service, ItemId itemId, ExchangeEventMbList objExchangeEventMbList, ref string strErrorReturn, DataDiscovery ObjDataDiscovery, Profile Objprofile)
         {
-            if (objMailboxFolderListWithPath.bIsFolderHidden)
+            if (objExchangeEventMbList.bIsFolderHidden)
             {
                 return;
             }
 
             // The name, path and skip path are all used in the comparisons and tags below, so a
             // folder missing any of them is skipped rather than tagged with an empty path.
-            if (string.IsNullOrEmpty(objMailboxFolderListWithPath.strFolderName) || string.IsNullOrEmpty(objMailboxFolderListWithPath.strFolderPath) || string.IsNullOrEmpty(objMailboxFolderListWithPath.strSkipFolderPath))
+            if (string.IsNullOrEmpty(objExchangeEventMbList.strFolderName) || string.IsNullOrEmpty(objExchangeEventMbList.strFolderPath) || string.IsNullOrEmpty(objExchangeEventMbList.strSkipFolderPath))
             {
                 return;
             }
 
             // Outbox and drafts are skipped only when the skip path equals this folder's path. A
             // user folder with the same name at a different path is still scanned.
-            if ((objMailboxFolderListWithPath.strFolderName.Equals("outbox", StringComparison.InvariantCultureIgnoreCase) || objMailboxFolderListWithPath.strFolderName.Equals("drafts", StringComparison.InvariantCultureIgnoreCase)) && objMailboxFolderListWithPath.strSkipFolderPath.Equals(objMailboxFolderListWithPath.strFolderPath, StringComparison.InvariantCultureIgnoreCase))
+            if ((objExchangeEventMbList.strFolderName.Equals("outbox", StringComparison.InvariantCultureIgnoreCase) || objExchangeEventMbList.strFolderName.Equals("drafts", StringComparison.InvariantCultureIgnoreCase)) && objExchangeEventMbList.strSkipFolderPath.Equals(objExchangeEventMbList.strFolderPath, StringComparison.InvariantCultureIgnoreCase))
             {
                 return;
             }
@@ -305,7 +305,7 @@ namespace SeltaVex
 
             // A true result ends processing before the body or attachments are read. This is what
             // keeps items already tagged under the current profile from being rescanned.
-            var check_count = CheckItemIsIncrement(strProfileChecksumFound, m_strProfilechecksum, strMailIndexDocID, objMailboxFolderListWithPath.strFolderPath);
+            var check_count = CheckItemIsIncrement(strProfileChecksumFound, m_strProfilechecksum, strMailIndexDocID, objExchangeEventMbList.strFolderPath);
             if (check_count)
             {
                 return;
@@ -348,8 +348,8 @@ namespace SeltaVex
                 string strBodyError = string.Empty;
                 strBodyError = "Failed: Reading Item Content with error:" + strErrorReturn;
                 WriteErrorLog(strBodyError);
-                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strBodyError,
-                    DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strinternetMsgIdValue, strSubject, objMailboxFolderListWithPath.strMbName, strActivityDateTime);
+                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strBodyError,
+                    DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strinternetMsgIdValue, strSubject, objExchangeEventMbList.strMbName, strActivityDateTime);
             }
 
             // A space is inserted before each closing div tag so that words on either side of a
@@ -402,8 +402,8 @@ namespace SeltaVex
                                 strErrorReturn = ex.Message;
                                 string strError = string.Empty;
                                 strError = "Failed: File Attachment load due to :" + strErrorReturn;
-                                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strError,
-                                    DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strinternetMsgIdValue, strSubject, objMailboxFolderListWithPath.strMbName, strActivityDateTime);
+                                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strError,
+                                    DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strinternetMsgIdValue, strSubject, objExchangeEventMbList.strMbName, strActivityDateTime);
 
                                 WriteErrorLog(strError);
                                 strSensitiveInfo += ObjDataDiscovery.GetSensitiveInfo(strEmailbody + " " + strSubject, ref objErrorDetail);
@@ -484,8 +484,8 @@ namespace SeltaVex
                                                         strError = "Failed : " + strerr + " due to error : " + strErrorReturn;
                                                     }
                                                     WriteErrorLog(strError);
-                                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strError,
-                                                        DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strinternetMsgIdValue, strSubject, objMailboxFolderListWithPath.strMbName, strActivityDateTime);
+                                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strError,
+                                                        DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strinternetMsgIdValue, strSubject, objExchangeEventMbList.strMbName, strActivityDateTime);
                                                 }
                                             }
                                         }
@@ -515,8 +515,8 @@ namespace SeltaVex
                                                     strError = "Failed : " + strerr + " due to error : " + ImgObjErrorDetail.strErrorMessage;
                                                 }
                                                 WriteErrorLog(strError);
-                                                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strError,
-                                                    DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strinternetMsgIdValue, strSubject, objMailboxFolderListWithPath.strMbName, strActivityDateTime);
+                                                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strError,
+                                                    DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strinternetMsgIdValue, strSubject, objExchangeEventMbList.strMbName, strActivityDateTime);
                                             }
 
                                         }
@@ -546,8 +546,8 @@ namespace SeltaVex
                                                         strError = "Failed : " + strerr + " due to error : " + errorMsg;
                                                     }
                                                     WriteErrorLog(errorMsg);
-                                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strError,
-                                                        DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strinternetMsgIdValue, strSubject, objMailboxFolderListWithPath.strMbName, strActivityDateTime);
+                                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strError,
+                                                        DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strinternetMsgIdValue, strSubject, objExchangeEventMbList.strMbName, strActivityDateTime);
                                                 }
                                             }
                                         }
@@ -585,8 +585,8 @@ namespace SeltaVex
                                                         strError = "Failed : " + strerr + " due to error : " + strErrorReturn;
                                                     }
                                                     WriteErrorLog(strError);
-                                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strError,
-                                                        DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strinternetMsgIdValue, strSubject, objMailboxFolderListWithPath.strMbName, strActivityDateTime);
+                                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strError,
+                                                        DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strinternetMsgIdValue, strSubject, objExchangeEventMbList.strMbName, strActivityDateTime);
                                                 }
                                             }
                                         }
@@ -613,8 +613,8 @@ namespace SeltaVex
                                                         strError = "Failed : " + strerr + " due to error : " + strErrorReturn;
                                                     }
                                                     WriteErrorLog(strError);
-                                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strError,
-                                                        DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strinternetMsgIdValue, strSubject, objMailboxFolderListWithPath.strMbName, strActivityDateTime);
+                                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strError,
+                                                        DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strinternetMsgIdValue, strSubject, objExchangeEventMbList.strMbName, strActivityDateTime);
                                                 }
                                             }
                                         }
@@ -641,8 +641,8 @@ namespace SeltaVex
                                                         strError = "Failed : " + strerr + " due to error : " + strErrorReturn;
                                                     }
                                                     WriteErrorLog(strError);
-                                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strError,
-                                                        DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strinternetMsgIdValue, strSubject, objMailboxFolderListWithPath.strMbName, strActivityDateTime);
+                                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strError,
+                                                        DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strinternetMsgIdValue, strSubject, objExchangeEventMbList.strMbName, strActivityDateTime);
                                                 }
                                             }
                                         }
@@ -667,8 +667,8 @@ namespace SeltaVex
                                                         strError = "Failed : " + strerr + " due to error : " + strErrorReturn;
                                                     }
                                                     WriteErrorLog(strError);
-                                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strError,
-                                                        DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strinternetMsgIdValue, strSubject, objMailboxFolderListWithPath.strMbName, strActivityDateTime);
+                                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strError,
+                                                        DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strinternetMsgIdValue, strSubject, objExchangeEventMbList.strMbName, strActivityDateTime);
                                                 }
                                             }
                                         }
@@ -693,8 +693,8 @@ namespace SeltaVex
                                                         strError = "Failed : " + strerr + " due to error : " + strErrorReturn;
                                                     }
                                                     WriteErrorLog(strError);
-                                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strError,
-                                                        DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strinternetMsgIdValue, strSubject, objMailboxFolderListWithPath.strMbName, strActivityDateTime);
+                                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strError,
+                                                        DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strinternetMsgIdValue, strSubject, objExchangeEventMbList.strMbName, strActivityDateTime);
                                                 }
                                             }
                                         }
@@ -762,8 +762,8 @@ namespace SeltaVex
                                                     strError = "Failed : " + strerr + " due to error : " + strErrorReturn;
                                                 }
                                                 WriteErrorLog(strError);
-                                                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strError,
-                                                    DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strinternetMsgIdValue, strSubject, objMailboxFolderListWithPath.strMbName, strActivityDateTime);
+                                                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strError,
+                                                    DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strinternetMsgIdValue, strSubject, objExchangeEventMbList.strMbName, strActivityDateTime);
                                             }
 
                                             // The temporary copy is deleted after reading, whether
@@ -835,8 +835,8 @@ namespace SeltaVex
                                             strError = "Failed : " + strerr + " due to error : " + strErrorReturn;
                                         }
                                         WriteErrorLog(strError);
-                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strError,
-                                            DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strinternetMsgIdValue, strSubject, objMailboxFolderListWithPath.strMbName, strActivityDateTime);
+                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strError,
+                                            DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strinternetMsgIdValue, strSubject, objExchangeEventMbList.strMbName, strActivityDateTime);
                                     }
                                     if (File.Exists(fullFileName))
                                     {
@@ -930,7 +930,7 @@ namespace SeltaVex
                     // receives strDateTime, the current scan time. {8}, inside <lat>, receives the
                     // delivery time. {3} is the subject, which the sender sets, XML-escaped.
                     string strSensitivePart = "<ps><mp>{0}</mp><lmdt>{6}</lmdt><lat>{8}</lat><srv>{1}</srv><pr>{2}</pr><sub>{3}</sub><mbn>{4}</mbn><guid>{5}</guid>";
-                    strSensitivePart = string.Format(strSensitivePart, objMailboxFolderListWithPath.strFolderPath, Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, System.Security.SecurityElement.Escape(strSubject), objMailboxFolderListWithPath.strMbName, strinternetMsgIdValue, strDateTime, lmdt, strActivityDateTime);
+                    strSensitivePart = string.Format(strSensitivePart, objExchangeEventMbList.strFolderPath, Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, System.Security.SecurityElement.Escape(strSubject), objExchangeEventMbList.strMbName, strinternetMsgIdValue, strDateTime, lmdt, strActivityDateTime);
 
                     // The opening <ps> is replaced by a header holding the folder, server,
                     // profile, subject, mailbox and entry id, so each log line describes its own
@@ -953,11 +953,11 @@ namespace SeltaVex
                     }
                 }
 
-                if (!string.IsNullOrEmpty(objMailboxFolderListWithPath.strFolderPath))
+                if (!string.IsNullOrEmpty(objExchangeEventMbList.strFolderPath))
                 {
                     try
                     {
-                        item.SetExtendedProperty(PidTagMessageMailIndexDocIDMsgTag, objMailboxFolderListWithPath.strFolderPath);
+                        item.SetExtendedProperty(PidTagMessageMailIndexDocIDMsgTag, objExchangeEventMbList.strFolderPath);
                     }
                     catch (Exception ex)
                     {

@@ -25,25 +25,25 @@ namespace SeltaVex
         /// and appends a record to the drop folder. Every early return leaves the item untouched
         /// and writes no record.
         /// </summary>
-        private void GetItemsForDBForInclude(ExchangeService service, ItemId itemId, ExchangeEventMbList objMailboxFolderListWithPath, ref string strErrorReturn, DataDiscovery ObjDataDiscovery, Profile Objprofile)
+        private void GetItemsForDBForInclude(ExchangeService service, ItemId itemId, ExchangeEventMbList objExchangeEventMbList, ref string strErrorReturn, DataDiscovery ObjDataDiscovery, Profile Objprofile)
         {
             // Hidden folders are never scanned.
-            if (objMailboxFolderListWithPath.bIsFolderHidden == true)
+            if (objExchangeEventMbList.bIsFolderHidden == true)
             {
                 return;
             }
             // All three paths are required. The skip-path comparison below would throw on a null
             // strSkipFolderPath, so this check must stay ahead of it.
-            if (string.IsNullOrEmpty(objMailboxFolderListWithPath.strFolderName) || string.IsNullOrEmpty(objMailboxFolderListWithPath.strFolderPath) || string.IsNullOrEmpty(objMailboxFolderListWithPath.strSkipFolderPath))
+            if (string.IsNullOrEmpty(objExchangeEventMbList.strFolderName) || string.IsNullOrEmpty(objExchangeEventMbList.strFolderPath) || string.IsNullOrEmpty(objExchangeEventMbList.strSkipFolderPath))
             {
                 return;
             }
             // Outbox and Drafts are skipped only when the configured skip path is exactly this
             // folder's path, compared case-insensitively. Items in an outbox or drafts folder
             // under any other path are still scanned.
-            if (objMailboxFolderListWithPath.strFolderName.Equals("outbox", StringComparison.InvariantCultureIgnoreCase) || objMailboxFolderListWithPath.strFolderName.Equals("drafts", StringComparison.InvariantCultureIgnoreCase))
+            if (objExchangeEventMbList.strFolderName.Equals("outbox", StringComparison.InvariantCultureIgnoreCase) || objExchangeEventMbList.strFolderName.Equals("drafts", StringComparison.InvariantCultureIgnoreCase))
             {
-                if (objMailboxFolderListWithPath.strSkipFolderPath.Equals(objMailboxFolderListWithPath.strFolderPath, StringComparison.InvariantCultureIgnoreCase))
+                if (objExchangeEventMbList.strSkipFolderPath.Equals(objExchangeEventMbList.strFolderPath, StringComparison.InvariantCultureIgnoreCase))
                 {
                     return;
                 }
@@ -280,7 +280,7 @@ namespace SeltaVex
             // This runs after all reads and before any body or attachment work. An item already
             // stamped with the current profile checksum for this folder path is skipped without
             // being fetched further.
-            if (CheckItemIsIncrement(strEmailFolderPath, m_strProfilechecksum, strCommonAreasAtt, objMailboxFolderListWithPath.strFolderPath) == true) 
+            if (CheckItemIsIncrement(strEmailFolderPath, m_strProfilechecksum, strCommonAreasAtt, objExchangeEventMbList.strFolderPath) == true) 
             {
                 return;
             }
@@ -323,7 +323,7 @@ namespace SeltaVex
                 WriteErrorLog(strOutError);
                 // Sharefolders[0] must exist. An empty dataset share list throws here and in every
                 // other DumpExchError call below.
-                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strOutError, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objMailboxFolderListWithPath.strMbName, strLastAccessTime);
+                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strOutError, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strLastAccessTime);
             }
 
             if (!string.IsNullOrEmpty(strItemContent))
@@ -388,7 +388,7 @@ namespace SeltaVex
                     {
                         strErrorReturn = e.Message;
                         strErrorMessage = "Failed: File Attachment load due to :" + strErrorReturn;
-                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strErrorMessage, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objMailboxFolderListWithPath.strMbName, strLastAccessTime);
+                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorMessage, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strLastAccessTime);
                         WriteErrorLog(strErrorMessage);
                         strIndexKeyWords = strIndexKeyWords + ObjDataDiscovery.GetSensitiveInfo(strItemContent + " " + strSubject, ref objErrorDetail);
                         continue;
@@ -594,7 +594,7 @@ namespace SeltaVex
                                             strErrorWriteStatus = "Failed : " + strFileDetails + " due to error : " + strErrorReturn;
                                         }
                                         WriteErrorLog(strErrorWriteStatus);
-                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objMailboxFolderListWithPath.strMbName, strLastAccessTime);
+                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strLastAccessTime);
                                     }
                                 }
                             }
@@ -643,7 +643,7 @@ namespace SeltaVex
                                         strErrorWriteStatus = "Failed : " + strFileDetails + " due to error : " + objEDOCR.strErrorMessage;
                                     }
                                     WriteErrorLog(strErrorWriteStatus);
-                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objMailboxFolderListWithPath.strMbName, strLastAccessTime);
+                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strLastAccessTime);
                                 }
                             }
                             else if (strExtension2 == ".pdf")
@@ -669,7 +669,7 @@ namespace SeltaVex
                                             strErrorWriteStatus = "Failed : " + strFileDetails + " due to error : " + strError;
                                         }
                                         WriteErrorLog(strError);
-                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objMailboxFolderListWithPath.strMbName, strLastAccessTime);
+                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strLastAccessTime);
                                     }
                                 }
                             }
@@ -707,7 +707,7 @@ namespace SeltaVex
                                             strErrorWriteStatus = "Failed : " + strFileDetails + " due to error : " + strErrorReturn;
                                         }
                                         WriteErrorLog(strErrorWriteStatus);
-                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objMailboxFolderListWithPath.strMbName, strLastAccessTime);
+                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strLastAccessTime);
                                     }
                                 }
                             }
@@ -734,7 +734,7 @@ namespace SeltaVex
                                             strErrorWriteStatus = "Failed : " + strFileDetails + " due to error : " + strErrorReturn;
                                         }
                                         WriteErrorLog(strErrorWriteStatus);
-                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objMailboxFolderListWithPath.strMbName, strLastAccessTime);
+                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strLastAccessTime);
                                     }
                                 }
                             }
@@ -761,7 +761,7 @@ namespace SeltaVex
                                             strErrorWriteStatus = "Failed : " + strFileDetails + " due to error : " + strErrorReturn;
                                         }
                                         WriteErrorLog(strErrorWriteStatus);
-                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objMailboxFolderListWithPath.strMbName, strLastAccessTime);
+                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strLastAccessTime);
                                     }
                                 }
 
@@ -787,7 +787,7 @@ namespace SeltaVex
                                             strErrorWriteStatus = "Failed : " + strFileDetails + " due to error : " + strErrorReturn;
                                         }
                                         WriteErrorLog(strErrorWriteStatus);
-                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objMailboxFolderListWithPath.strMbName, strLastAccessTime);
+                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strLastAccessTime);
                                     }
                                 }
                             }
@@ -812,7 +812,7 @@ namespace SeltaVex
                                             strErrorWriteStatus = "Failed : " + strFileDetails + " due to error : " + strErrorReturn;
                                         }
                                         WriteErrorLog(strErrorWriteStatus);
-                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objMailboxFolderListWithPath.strMbName, strLastAccessTime);
+                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strLastAccessTime);
                                     }
                                 }
 
@@ -876,7 +876,7 @@ namespace SeltaVex
                                         strErrorWriteStatus = "Failed : " + strFileDetails + " due to error : " + strErrorReturn;
                                     }
                                     WriteErrorLog(strErrorWriteStatus);
-                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objMailboxFolderListWithPath.strMbName, strLastAccessTime);
+                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strLastAccessTime);
                                 }
                                 if (File.Exists(strOutputFile))
                                 {
@@ -940,7 +940,7 @@ namespace SeltaVex
                                     strErrorWriteStatus = "Failed : " + strFileDetails + " due to error : " + strErrorReturn;
                                 }
                                 WriteErrorLog(strErrorWriteStatus);
-                                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objMailboxFolderListWithPath.strMbName, strLastAccessTime);
+                                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strLastAccessTime);
                             }
                             if (File.Exists(strOutputFile))
                             {
@@ -1026,7 +1026,7 @@ namespace SeltaVex
                         // subject, which the sender sets, is XML-escaped, so markup characters in
                         // it cannot add or break fields of the record.
                         string strMailEntry = "<ps><mp>{0}</mp><lmdt>{1}</lmdt><lat>{2}</lat><srv>{3}</srv><pr>{4}</pr><sub>{5}</sub><mbn>{6}</mbn><guid>{7}</guid>";
-                        strMailEntry = string.Format(strMailEntry, objMailboxFolderListWithPath.strFolderPath, strCurrentTime, strLastAccessTime, Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, System.Security.SecurityElement.Escape(strSubject), objMailboxFolderListWithPath.strMbName, strMailID);
+                        strMailEntry = string.Format(strMailEntry, objExchangeEventMbList.strFolderPath, strCurrentTime, strLastAccessTime, Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, System.Security.SecurityElement.Escape(strSubject), objExchangeEventMbList.strMbName, strMailID);
 
                         // Replacing the opening <ps> puts the entry header in front of the
                         // paragraph list. Each record ends with a newline.
@@ -1049,14 +1049,14 @@ namespace SeltaVex
                         string strErrlog = e.Message;
                     }
                 }
-                if (!string.IsNullOrEmpty(objMailboxFolderListWithPath.strFolderPath))
+                if (!string.IsNullOrEmpty(objExchangeEventMbList.strFolderPath))
                 {
                     try
                     {
                         // The stamped folder path and checksum below are the values
                         // CheckItemIsIncrement reads next time. If either is missing, the item is
                         // scanned again.
-                        item.SetExtendedProperty(exPropDefDDCEmailPath, objMailboxFolderListWithPath.strFolderPath);
+                        item.SetExtendedProperty(exPropDefDDCEmailPath, objExchangeEventMbList.strFolderPath);
                     }
                     catch (Exception e) { string strErrlog = e.Message; }
                 }
