@@ -61,7 +61,7 @@ namespace SeltaVex
             string strExchLogContent = string.Empty;
             string strSensitiveInfo = string.Empty;
             strErrorReturn = string.Empty;
-            string strMailIndexDocID = string.Empty;
+            string strTagFolderPath = string.Empty;
             // The Guid constructor throws if m_strTagGuid is not a GUID string, and this line is
             // not inside a try block.
             Guid appGuid = new Guid(m_strTagGuid);
@@ -73,16 +73,16 @@ namespace SeltaVex
             m_strProfilechecksum = Objprofile.ProfileChecksum.ToString();
             Item item = null;
 
-            ExtendedPropertyDefinition PidTagMessageToMeMsgTag = new ExtendedPropertyDefinition(appGuid, m_strItemTagName, MapiPropertyType.String);
-            ExtendedPropertyDefinition PidTagMessageMailIndexDocIDMsgTag = new ExtendedPropertyDefinition(appGuid, m_strEmailPath, MapiPropertyType.String);
-            ExtendedPropertyDefinition PidTagMessageProfileCheckSumTag = new ExtendedPropertyDefinition(appGuid, m_strProfCheckSumTagName, MapiPropertyType.String);
+            ExtendedPropertyDefinition exPropDefItemTag = new ExtendedPropertyDefinition(appGuid, m_strItemTagName, MapiPropertyType.String);
+            ExtendedPropertyDefinition exPropDefDDCEmailPath = new ExtendedPropertyDefinition(appGuid, m_strEmailPath, MapiPropertyType.String);
+            ExtendedPropertyDefinition exPropDefProfileChecksum = new ExtendedPropertyDefinition(appGuid, m_strProfCheckSumTagName, MapiPropertyType.String);
             // The three definitions share the same GUID and differ only by name. They must match
             // the definitions used when the tags were written, or TryGetProperty will not find
             // them.
             PropertySet objPropSet = new PropertySet(BasePropertySet.IdOnly, new PropertyDefinitionBase[]{ItemSchema.Subject,
-            PidTagMessageToMeMsgTag,
-            PidTagMessageProfileCheckSumTag,
-            PidTagMessageMailIndexDocIDMsgTag,
+            exPropDefItemTag,
+            exPropDefProfileChecksum,
+            exPropDefDDCEmailPath,
             PidTagInternetMessageId,
             PidTagEntryId,
             PidTagLastModificationTime,
@@ -116,7 +116,7 @@ namespace SeltaVex
                 }
             }
 
-            string strTime = string.Empty;
+            string strTagValue = string.Empty;
             string strinternetMsgIdValue = string.Empty;
             string lmdt = string.Empty;
             ErrorDetail objErrorDetail = new ErrorDetail();
@@ -152,7 +152,7 @@ namespace SeltaVex
 
             try
             {
-                item.TryGetProperty(PidTagMessageProfileCheckSumTag, out strProfileChecksumFound);
+                item.TryGetProperty(exPropDefProfileChecksum, out strProfileChecksumFound);
             }
             catch (Exception ex)
             {
@@ -187,7 +187,7 @@ namespace SeltaVex
 
             try
             {
-                item.TryGetProperty(PidTagMessageMailIndexDocIDMsgTag, out strMailIndexDocID);
+                item.TryGetProperty(exPropDefDDCEmailPath, out strTagFolderPath);
             }
             catch (Exception ex)
             {
@@ -197,7 +197,7 @@ namespace SeltaVex
 
             // Same fallback as for the checksum, this time by the name "DDCEmailPath". This value
             // is compared with the current folder path in the increment check.
-            if (string.IsNullOrEmpty(strMailIndexDocID) && item.ExtendedProperties.Count > 0)
+            if (string.IsNullOrEmpty(strTagFolderPath) && item.ExtendedProperties.Count > 0)
             {
                 foreach (ExtendedProperty objProp in item.ExtendedProperties)
                 {
@@ -207,8 +207,8 @@ namespace SeltaVex
                         strpropName = objProp.PropertyDefinition.Name;
                         if (strpropName == "DDCEmailPath")
                         {
-                            strMailIndexDocID = string.Empty;
-                            strMailIndexDocID = objProp.Value.ToString();
+                            strTagFolderPath = string.Empty;
+                            strTagFolderPath = objProp.Value.ToString();
                             break;
                         }
                     }
@@ -221,11 +221,11 @@ namespace SeltaVex
 
             try
             {
-                item.TryGetProperty(PidTagMessageToMeMsgTag, out strTime);
-                // strTime holds the findings tag stored on an earlier run. Further down it is
+                item.TryGetProperty(exPropDefItemTag, out strTagValue);
+                // strTagValue holds the findings tag stored on an earlier run. Further down it is
                 // compared with the new findings so that an item is not rewritten with identical
                 // content.
-                if (string.IsNullOrEmpty(strTime) && item.ExtendedProperties.Count > 0)
+                if (string.IsNullOrEmpty(strTagValue) && item.ExtendedProperties.Count > 0)
                 {
                     foreach (ExtendedProperty objProp in item.ExtendedProperties)
                     {
@@ -235,8 +235,8 @@ namespace SeltaVex
                             strpropName = objProp.PropertyDefinition.Name;
                             if (strpropName == "lp_ddc")
                             {
-                                strTime = string.Empty;
-                                strTime = objProp.Value.ToString();
+                                strTagValue = string.Empty;
+                                strTagValue = objProp.Value.ToString();
                                 break;
                             }
                         }
@@ -255,18 +255,18 @@ namespace SeltaVex
 
             try
             {
-                DateTime strLastModificationTime;
-                item.TryGetProperty(PidTagLastModificationTime, out strLastModificationTime);
+                DateTime dtLastModificationTime;
+                item.TryGetProperty(PidTagLastModificationTime, out dtLastModificationTime);
                 // Produces "yyyy_MM_dd_HH_mm_ss_tt". The tt designator is appended even though HH
                 // is already 24-hour, so the last field only repeats the half of the day. The
                 // result uses the current culture, so tt can be empty on some cultures.
-                lmdt = string.Format("{0}_{1}_{2}_{3}_{4}_{5}_{6}", strLastModificationTime.ToString("yyyy"),
-                    strLastModificationTime.ToString("MM"),
-                    strLastModificationTime.ToString("dd"),
-                    strLastModificationTime.ToString("HH"),
-                    strLastModificationTime.ToString("mm"),
-                    strLastModificationTime.ToString("ss"),
-                strLastModificationTime.ToString("tt"));
+                lmdt = string.Format("{0}_{1}_{2}_{3}_{4}_{5}_{6}", dtLastModificationTime.ToString("yyyy"),
+                    dtLastModificationTime.ToString("MM"),
+                    dtLastModificationTime.ToString("dd"),
+                    dtLastModificationTime.ToString("HH"),
+                    dtLastModificationTime.ToString("mm"),
+                    dtLastModificationTime.ToString("ss"),
+                dtLastModificationTime.ToString("tt"));
             }
             catch (Exception ex)
             {
@@ -276,24 +276,24 @@ namespace SeltaVex
 
             // If anything in this block throws, strActivityDateTime stays empty. That empty value
             // is then written into error dumps and into the <lat> element.
-            var strMessageDeliveryTimeInLocal = DateTime.UtcNow;
+            var dtDelivery = DateTime.UtcNow;
             try
             {
-                item.TryGetProperty(PidTagMessageDeliveryTime, out strMessageDeliveryTimeInLocal);
+                item.TryGetProperty(PidTagMessageDeliveryTime, out dtDelivery);
 
                 // The EWS service time zone id must be a Windows time zone id known on this
                 // machine, or FindSystemTimeZoneById throws and is caught below.
                 // ConvertTimeFromUtc also throws if the value's Kind is Local.
                 var timeZone = TimeZoneInfo.FindSystemTimeZoneById(service.TimeZone.Id);
-                strMessageDeliveryTimeInLocal = TimeZoneInfo.ConvertTimeFromUtc(strMessageDeliveryTimeInLocal, timeZone);
+                dtDelivery = TimeZoneInfo.ConvertTimeFromUtc(dtDelivery, timeZone);
 
-                strActivityDateTime = string.Format("{0}_{1}_{2}_{3}_{4}_{5}_{6}", strMessageDeliveryTimeInLocal.ToString("yyyy"),
-                    strMessageDeliveryTimeInLocal.ToString("MM"),
-                    strMessageDeliveryTimeInLocal.ToString("dd"),
-                    strMessageDeliveryTimeInLocal.ToString("HH"),
-                    strMessageDeliveryTimeInLocal.ToString("mm"),
-                    strMessageDeliveryTimeInLocal.ToString("ss"),
-                    strMessageDeliveryTimeInLocal.ToString("tt"));
+                strActivityDateTime = string.Format("{0}_{1}_{2}_{3}_{4}_{5}_{6}", dtDelivery.ToString("yyyy"),
+                    dtDelivery.ToString("MM"),
+                    dtDelivery.ToString("dd"),
+                    dtDelivery.ToString("HH"),
+                    dtDelivery.ToString("mm"),
+                    dtDelivery.ToString("ss"),
+                    dtDelivery.ToString("tt"));
 
             }
             catch (Exception ex)
@@ -305,8 +305,8 @@ namespace SeltaVex
 
             // A true result ends processing before the body or attachments are read. This is what
             // keeps items already tagged under the current profile from being rescanned.
-            var check_count = CheckItemIsIncrement(strProfileChecksumFound, m_strProfilechecksum, strMailIndexDocID, objExchangeEventMbList.strFolderPath);
-            if (check_count)
+            var bIsIncrement = CheckItemIsIncrement(strProfileChecksumFound, m_strProfilechecksum, strTagFolderPath, objExchangeEventMbList.strFolderPath);
+            if (bIsIncrement)
             {
                 return;
             }
@@ -866,12 +866,12 @@ namespace SeltaVex
                     }
                 }
             }
-            if (string.IsNullOrEmpty(strTime))
+            if (string.IsNullOrEmpty(strTagValue))
             {
-                strTime = string.Empty;
+                strTagValue = string.Empty;
             }
             // to avoid duplicates....
-            if (strTime.Equals(strSensitiveInfo, StringComparison.InvariantCultureIgnoreCase) && strTime != string.Empty && strSensitiveInfo != string.Empty)
+            if (strTagValue.Equals(strSensitiveInfo, StringComparison.InvariantCultureIgnoreCase) && strTagValue != string.Empty && strSensitiveInfo != string.Empty)
             {
                 return;
             }
@@ -945,7 +945,7 @@ namespace SeltaVex
                     {
                         // The stored findings include the <ps> wrapper. This is the value that the
                         // earlier duplicate check compares against on the next run.
-                        item.SetExtendedProperty(PidTagMessageToMeMsgTag, strSensitiveInfo);
+                        item.SetExtendedProperty(exPropDefItemTag, strSensitiveInfo);
                     }
                     catch (Exception ex)
                     {
@@ -957,7 +957,7 @@ namespace SeltaVex
                 {
                     try
                     {
-                        item.SetExtendedProperty(PidTagMessageMailIndexDocIDMsgTag, objExchangeEventMbList.strFolderPath);
+                        item.SetExtendedProperty(exPropDefDDCEmailPath, objExchangeEventMbList.strFolderPath);
                     }
                     catch (Exception ex)
                     {
@@ -971,7 +971,7 @@ namespace SeltaVex
                     {
                         // Storing the checksum of the current profile is what lets the increment
                         // check skip this item on a later run with the same profile.
-                        item.SetExtendedProperty(PidTagMessageProfileCheckSumTag, m_strProfilechecksum);
+                        item.SetExtendedProperty(exPropDefProfileChecksum, m_strProfilechecksum);
                     }
                     catch (Exception ex)
                     {
