@@ -53,12 +53,12 @@ namespace SeltaVex
             string strIndexKeyWords = "";
             string strTagValue = "";
             strErrorReturn = "";
-            string strCommonAreasAtt = "";
+            string strTagFolderPath = "";
             string strMailID = string.Empty;
             string strLastModificationTime = string.Empty;
-            string strLastAccessTime = string.Empty;
+            string strDeliveryTime = string.Empty;
             string strSubject = "";
-            string strEmailFolderPath = "";
+            string strProfileChecksumFound = "";
             string strErrorMessage = string.Empty;
             // m_strTagGuid must be a valid GUID string. This runs outside any try block, so a bad
             // value throws out of the method.
@@ -70,12 +70,12 @@ namespace SeltaVex
             // All three custom properties share one GUID property set and differ only by name.
             // They must match the names used when the item was stamped, or an already processed
             // item looks new.
-            ExtendedPropertyDefinition exPropDef = new ExtendedPropertyDefinition(g, m_strItemTagName, MapiPropertyType.String);
+            ExtendedPropertyDefinition exPropDefItemTag = new ExtendedPropertyDefinition(g, m_strItemTagName, MapiPropertyType.String);
             ExtendedPropertyDefinition exPropDefDDCEmailPath = new ExtendedPropertyDefinition(g, m_strEmailPath, MapiPropertyType.String);
             ExtendedPropertyDefinition exPropDefProfileChecksum = new ExtendedPropertyDefinition(g, m_strProfCheckSumTagName, MapiPropertyType.String);
             // These are the properties the skip check and the result record need: the subject, the
             // three custom tags, the message and entry ids, and two timestamps.
-            PropertySet psPropertyset = new PropertySet(BasePropertySet.IdOnly, ItemSchema.Subject, exPropDef, exPropDefProfileChecksum, exPropDefDDCEmailPath, PidTagInternetMessageId, PidTagEntryId, PidTagLastModificationTime, PidTagMessageDeliveryTime);
+            PropertySet psPropertyset = new PropertySet(BasePropertySet.IdOnly, ItemSchema.Subject, exPropDefItemTag, exPropDefProfileChecksum, exPropDefDDCEmailPath, PidTagInternetMessageId, PidTagEntryId, PidTagLastModificationTime, PidTagMessageDeliveryTime);
             // The body is requested as plain text, so the scanner gets text rather than markup.
             psPropertyset.RequestedBodyType = BodyType.Text;
             // This replaces the IdOnly base given to the constructor. The item therefore also
@@ -143,10 +143,10 @@ namespace SeltaVex
 
             try
             {
-                // Despite its name, strEmailFolderPath receives the profile checksum stamped on
+                // strProfileChecksumFound receives the profile checksum stamped on
                 // the item by an earlier run. This is the value the incremental check compares
                 // with m_strProfilechecksum.
-                item.TryGetProperty(exPropDefProfileChecksum, out strEmailFolderPath);
+                item.TryGetProperty(exPropDefProfileChecksum, out strProfileChecksumFound);
             }
             catch (Exception e)
             {
@@ -157,7 +157,7 @@ namespace SeltaVex
             // If the typed lookup found nothing, the loaded extended properties are searched by
             // the name "PCHK". This covers the fallback bind above, which did not request the
             // property explicitly. Only the first match is used.
-            if (string.IsNullOrEmpty(strEmailFolderPath))
+            if (string.IsNullOrEmpty(strProfileChecksumFound))
             {
                 try
                 {
@@ -169,8 +169,8 @@ namespace SeltaVex
                             strExtendedPropertyNm = extendedProperty.PropertyDefinition.Name;
                             if (strExtendedPropertyNm == "PCHK")
                             {
-                                strEmailFolderPath = "";
-                                strEmailFolderPath = extendedProperty.Value.ToString();
+                                strProfileChecksumFound = "";
+                                strProfileChecksumFound = extendedProperty.Value.ToString();
                                 break;
                             }
                         }
@@ -183,9 +183,9 @@ namespace SeltaVex
             }
             try
             {
-                // Despite its name, strCommonAreasAtt receives the folder path stamped on the item
+                // strTagFolderPath receives the folder path stamped on the item
                 // by an earlier run.
-                item.TryGetProperty(exPropDefDDCEmailPath, out strCommonAreasAtt);
+                item.TryGetProperty(exPropDefDDCEmailPath, out strTagFolderPath);
             }
             catch (Exception e)
             {
@@ -194,7 +194,7 @@ namespace SeltaVex
             }
             // The same search by name, here for "DDCEmailPath", covers items bound without the
             // explicit property set. This loop has no try block of its own.
-            if (string.IsNullOrEmpty(strCommonAreasAtt))
+            if (string.IsNullOrEmpty(strTagFolderPath))
             {
                 if (item.ExtendedProperties.Count > 0)
                 {
@@ -204,8 +204,8 @@ namespace SeltaVex
                         strExtendedPropertyNm = extendedProperty.PropertyDefinition.Name;
                         if (strExtendedPropertyNm == "DDCEmailPath")
                         {
-                            strCommonAreasAtt = "";
-                            strCommonAreasAtt = extendedProperty.Value.ToString();
+                            strTagFolderPath = "";
+                            strTagFolderPath = extendedProperty.Value.ToString();
                             break;
                         }
                     }
@@ -216,7 +216,7 @@ namespace SeltaVex
             {
                 // strTagValue is the keyword tag written by the previous scan. It is compared with
                 // the new result further down to decide whether anything needs updating.
-                item.TryGetProperty(exPropDef, out strTagValue);
+                item.TryGetProperty(exPropDefItemTag, out strTagValue);
                 if (string.IsNullOrEmpty(strTagValue))
                 {
                     if (item.ExtendedProperties.Count > 0)
@@ -260,17 +260,17 @@ namespace SeltaVex
             }
             // The initial UtcNow is only a placeholder. TryGetProperty overwrites it, with
             // DateTime.MinValue if the property is missing.
-            DateTime dtLastAccessTime = DateTime.UtcNow;
+            DateTime dtDelivery = DateTime.UtcNow;
             try
             {
-                item.TryGetProperty(PidTagMessageDeliveryTime, out dtLastAccessTime);
+                item.TryGetProperty(PidTagMessageDeliveryTime, out dtDelivery);
                 // The delivery time is taken as UTC and shown in the service's time zone. If the
                 // zone id is unknown on this machine, FindSystemTimeZoneById throws.
                 // ConvertTimeFromUtc also throws on a value of local kind. In either case
-                // strLastAccessTime stays empty and the record's <lat> field is blank.
-                TimeZoneInfo tst = TimeZoneInfo.FindSystemTimeZoneById(service.TimeZone.Id);
-                dtLastAccessTime = TimeZoneInfo.ConvertTimeFromUtc(dtLastAccessTime, tst);
-                strLastAccessTime = (string.Format("{0}_{1}_{2}_{3}_{4}_{5}_{6}", dtLastAccessTime.ToString("yyyy"), dtLastAccessTime.ToString("MM"), dtLastAccessTime.ToString("dd"), dtLastAccessTime.ToString("HH"), dtLastAccessTime.ToString("mm"), dtLastAccessTime.ToString("ss"), dtLastAccessTime.ToString("tt")));
+                // strDeliveryTime stays empty and the record's <lat> field is blank.
+                TimeZoneInfo timeZone = TimeZoneInfo.FindSystemTimeZoneById(service.TimeZone.Id);
+                dtDelivery = TimeZoneInfo.ConvertTimeFromUtc(dtDelivery, timeZone);
+                strDeliveryTime = (string.Format("{0}_{1}_{2}_{3}_{4}_{5}_{6}", dtDelivery.ToString("yyyy"), dtDelivery.ToString("MM"), dtDelivery.ToString("dd"), dtDelivery.ToString("HH"), dtDelivery.ToString("mm"), dtDelivery.ToString("ss"), dtDelivery.ToString("tt")));
             }
             catch (Exception e)
             {
@@ -280,7 +280,7 @@ namespace SeltaVex
             // This runs after all reads and before any body or attachment work. An item already
             // stamped with the current profile checksum for this folder path is skipped without
             // being fetched further.
-            if (CheckItemIsIncrement(strEmailFolderPath, m_strProfilechecksum, strCommonAreasAtt, objExchangeEventMbList.strFolderPath) == true) 
+            if (CheckItemIsIncrement(strProfileChecksumFound, m_strProfilechecksum, strTagFolderPath, objExchangeEventMbList.strFolderPath) == true) 
             {
                 return;
             }
@@ -296,13 +296,13 @@ namespace SeltaVex
             {
                 strErrorReturn = e.Message;
             }
-            bool bIsMessageItem = false;
+            bool bHasAttachment = false;
             try
             {
                 // HasAttachments alone chooses the path. Without attachments, the body and subject
                 // are scanned once. With attachments, they are scanned together with each
                 // attachment's text.
-                bIsMessageItem = item.HasAttachments;
+                bHasAttachment = item.HasAttachments;
             }
             catch (Exception e)
             {
@@ -323,7 +323,7 @@ namespace SeltaVex
                 WriteErrorLog(strOutError);
                 // Sharefolders[0] must exist. An empty dataset share list throws here and in every
                 // other DumpExchError call below.
-                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strOutError, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strLastAccessTime);
+                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strOutError, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strDeliveryTime);
             }
 
             if (!string.IsNullOrEmpty(strItemContent))
@@ -333,7 +333,7 @@ namespace SeltaVex
 
 
 
-            if (bIsMessageItem == false)
+            if (bHasAttachment == false)
             {
                 // The subject is appended so that matches in the subject line are found too.
                 strItemContent = strItemContent + " " + strSubject;
@@ -388,7 +388,7 @@ namespace SeltaVex
                     {
                         strErrorReturn = e.Message;
                         strErrorMessage = "Failed: File Attachment load due to :" + strErrorReturn;
-                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorMessage, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strLastAccessTime);
+                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorMessage, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strDeliveryTime);
                         WriteErrorLog(strErrorMessage);
                         strIndexKeyWords = strIndexKeyWords + ObjDataDiscovery.GetSensitiveInfo(strItemContent + " " + strSubject, ref objErrorDetail);
                         continue;
@@ -594,7 +594,7 @@ namespace SeltaVex
                                             strErrorWriteStatus = "Failed : " + strFileDetails + " due to error : " + strErrorReturn;
                                         }
                                         WriteErrorLog(strErrorWriteStatus);
-                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strLastAccessTime);
+                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strDeliveryTime);
                                     }
                                 }
                             }
@@ -643,7 +643,7 @@ namespace SeltaVex
                                         strErrorWriteStatus = "Failed : " + strFileDetails + " due to error : " + objEDOCR.strErrorMessage;
                                     }
                                     WriteErrorLog(strErrorWriteStatus);
-                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strLastAccessTime);
+                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strDeliveryTime);
                                 }
                             }
                             else if (strExtension2 == ".pdf")
@@ -669,7 +669,7 @@ namespace SeltaVex
                                             strErrorWriteStatus = "Failed : " + strFileDetails + " due to error : " + strError;
                                         }
                                         WriteErrorLog(strError);
-                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strLastAccessTime);
+                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strDeliveryTime);
                                     }
                                 }
                             }
@@ -707,7 +707,7 @@ namespace SeltaVex
                                             strErrorWriteStatus = "Failed : " + strFileDetails + " due to error : " + strErrorReturn;
                                         }
                                         WriteErrorLog(strErrorWriteStatus);
-                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strLastAccessTime);
+                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strDeliveryTime);
                                     }
                                 }
                             }
@@ -734,7 +734,7 @@ namespace SeltaVex
                                             strErrorWriteStatus = "Failed : " + strFileDetails + " due to error : " + strErrorReturn;
                                         }
                                         WriteErrorLog(strErrorWriteStatus);
-                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strLastAccessTime);
+                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strDeliveryTime);
                                     }
                                 }
                             }
@@ -761,7 +761,7 @@ namespace SeltaVex
                                             strErrorWriteStatus = "Failed : " + strFileDetails + " due to error : " + strErrorReturn;
                                         }
                                         WriteErrorLog(strErrorWriteStatus);
-                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strLastAccessTime);
+                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strDeliveryTime);
                                     }
                                 }
 
@@ -787,7 +787,7 @@ namespace SeltaVex
                                             strErrorWriteStatus = "Failed : " + strFileDetails + " due to error : " + strErrorReturn;
                                         }
                                         WriteErrorLog(strErrorWriteStatus);
-                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strLastAccessTime);
+                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strDeliveryTime);
                                     }
                                 }
                             }
@@ -812,7 +812,7 @@ namespace SeltaVex
                                             strErrorWriteStatus = "Failed : " + strFileDetails + " due to error : " + strErrorReturn;
                                         }
                                         WriteErrorLog(strErrorWriteStatus);
-                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strLastAccessTime);
+                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strDeliveryTime);
                                     }
                                 }
 
@@ -876,7 +876,7 @@ namespace SeltaVex
                                         strErrorWriteStatus = "Failed : " + strFileDetails + " due to error : " + strErrorReturn;
                                     }
                                     WriteErrorLog(strErrorWriteStatus);
-                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strLastAccessTime);
+                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strDeliveryTime);
                                 }
                                 if (File.Exists(strOutputFile))
                                 {
@@ -940,7 +940,7 @@ namespace SeltaVex
                                     strErrorWriteStatus = "Failed : " + strFileDetails + " due to error : " + strErrorReturn;
                                 }
                                 WriteErrorLog(strErrorWriteStatus);
-                                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strLastAccessTime);
+                                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErrorWriteStatus, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strMailID, strSubject, objExchangeEventMbList.strMbName, strDeliveryTime);
                             }
                             if (File.Exists(strOutputFile))
                             {
@@ -1026,7 +1026,7 @@ namespace SeltaVex
                         // subject, which the sender sets, is XML-escaped, so markup characters in
                         // it cannot add or break fields of the record.
                         string strMailEntry = "<ps><mp>{0}</mp><lmdt>{1}</lmdt><lat>{2}</lat><srv>{3}</srv><pr>{4}</pr><sub>{5}</sub><mbn>{6}</mbn><guid>{7}</guid>";
-                        strMailEntry = string.Format(strMailEntry, objExchangeEventMbList.strFolderPath, strCurrentTime, strLastAccessTime, Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, System.Security.SecurityElement.Escape(strSubject), objExchangeEventMbList.strMbName, strMailID);
+                        strMailEntry = string.Format(strMailEntry, objExchangeEventMbList.strFolderPath, strCurrentTime, strDeliveryTime, Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, System.Security.SecurityElement.Escape(strSubject), objExchangeEventMbList.strMbName, strMailID);
 
                         // Replacing the opening <ps> puts the entry header in front of the
                         // paragraph list. Each record ends with a newline.
@@ -1042,7 +1042,7 @@ namespace SeltaVex
                     {
                         // The new keyword tag is what the unchanged-result check compares
                         // on the next run.
-                        item.SetExtendedProperty(exPropDef, strIndexKeyWords);
+                        item.SetExtendedProperty(exPropDefItemTag, strIndexKeyWords);
                     }
                     catch (Exception e)
                     {
