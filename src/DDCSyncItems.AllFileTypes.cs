@@ -46,8 +46,8 @@ namespace SeltaVex
             }
             int ipCount = 0;
             string strIDXData = string.Empty;
-            string strEmailId = "";
-            string sEmailfolderpath = string.Empty;
+            string strProfileChecksumFound = "";
+            string strFileName = string.Empty;
             // strErrorReturn is cleared here so that a message left by the caller's previous item
             // does not leak into this item's result.
             strErrorReturn = "";
@@ -55,7 +55,7 @@ namespace SeltaVex
 
             Guid guidTagValue = new Guid(m_strTagGuid);
             string strDDCMessageID = string.Empty;
-            string strBody = string.Empty;
+            string strSensitiveInfo = string.Empty;
             string sEmailfolderpath_ddc= "";
             string strSubject = string.Empty;
             string sLastModificationTime = "";
@@ -68,14 +68,14 @@ namespace SeltaVex
             // The three tag properties share one GUID namespace taken from m_strTagGuid, so the
             // names alone tell them apart. If the GUID changes, every previously tagged item reads
             // as untagged and is scanned again.
-            ExtendedPropertyDefinition property = new ExtendedPropertyDefinition(guidTagValue, m_strItemTagName, MapiPropertyType.String);
-            ExtendedPropertyDefinition property3 = new ExtendedPropertyDefinition(guidTagValue, m_strEmailPath, MapiPropertyType.String);
-            ExtendedPropertyDefinition property2 = new ExtendedPropertyDefinition(guidTagValue, m_strProfCheckSumTagName, MapiPropertyType.String);            
+            ExtendedPropertyDefinition exPropDefItemTag = new ExtendedPropertyDefinition(guidTagValue, m_strItemTagName, MapiPropertyType.String);
+            ExtendedPropertyDefinition exPropDefDDCEmailPath = new ExtendedPropertyDefinition(guidTagValue, m_strEmailPath, MapiPropertyType.String);
+            ExtendedPropertyDefinition exPropDefProfileChecksum = new ExtendedPropertyDefinition(guidTagValue, m_strProfCheckSumTagName, MapiPropertyType.String);            
             // The first argument, IdOnly, is replaced two lines down by FirstClassProperties. The
             // request therefore carries the first-class properties plus the listed extended
             // properties, and the body is returned as plain text.
             PropertySet objProps = new PropertySet(BasePropertySet.IdOnly, new PropertyDefinitionBase[] {
-                ItemSchema.Subject, property, property2, property3, PidTagInternetMessageId,PidTagEntryId, PidTagLastModificationTime, PidTagMessageDeliveryTime
+                ItemSchema.Subject, exPropDefItemTag, exPropDefProfileChecksum, exPropDefDDCEmailPath, PidTagInternetMessageId,PidTagEntryId, PidTagLastModificationTime, PidTagMessageDeliveryTime
             });
             objProps.RequestedBodyType = BodyType.Text;
             objProps.BasePropertySet = BasePropertySet.FirstClassProperties;
@@ -105,8 +105,8 @@ namespace SeltaVex
             }
 
             strDDCMessageID = "";
-            strBody = "";
-            sEmailfolderpath = "";
+            strSensitiveInfo = "";
+            strFileName = "";
             DDEngine.ErrorDetail objErrDetail = new DDEngine.ErrorDetail();
 
             try
@@ -144,9 +144,9 @@ namespace SeltaVex
             }
             try
             {
-                // strEmailId holds the profile checksum stored on the item (property2), not an
-                // email id. CheckItemIsIncrement compares it with the current checksum.
-                objItem.TryGetProperty(property2, out strEmailId);
+                // strProfileChecksumFound holds the profile checksum stored on the item.
+                // CheckItemIsIncrement compares it with the current checksum.
+                objItem.TryGetProperty(exPropDefProfileChecksum, out strProfileChecksumFound);
             }
             catch (Exception objEx)
             {
@@ -157,7 +157,7 @@ namespace SeltaVex
             //try to read prop from extprop collection directly
 
 
-            if (string.IsNullOrEmpty(strEmailId))
+            if (string.IsNullOrEmpty(strProfileChecksumFound))
             {
                 try
                 {
@@ -172,8 +172,8 @@ namespace SeltaVex
                             strPropName = objProp.PropertyDefinition.Name;
                             if (strPropName == "PCHK")
                             {
-                                strEmailId = "";
-                                strEmailId = objProp.Value.ToString();
+                                strProfileChecksumFound = "";
+                                strProfileChecksumFound = objProp.Value.ToString();
                                 break;
                             }
                         }
@@ -187,7 +187,7 @@ namespace SeltaVex
 
             try
             {
-                objItem.TryGetProperty(property3, out sEmailfolderpath_ddc);
+                objItem.TryGetProperty(exPropDefDDCEmailPath, out sEmailfolderpath_ddc);
             }
             catch (Exception objEx)
             {
@@ -218,7 +218,7 @@ namespace SeltaVex
                 // strTagValue holds the findings written by the previous scan. Further down it is
                 // compared with the new findings so that an unchanged result does not cause a
                 // rewrite.
-                objItem.TryGetProperty(property, out strTagValue);
+                objItem.TryGetProperty(exPropDefItemTag, out strTagValue);
 
                 //try to read prop from extprop collection directly
                 if (string.IsNullOrEmpty(strTagValue))
@@ -245,14 +245,14 @@ namespace SeltaVex
                 WriteErrorLog("Failed: TryGetProperty for TagValue due to: " + strErrorReturn);
             }
 
-            DateTime dtxx;
+            DateTime dtLastModificationTime;
             try
             {
-                objItem.TryGetProperty(PidTagLastModificationTime, out dtxx);
+                objItem.TryGetProperty(PidTagLastModificationTime, out dtLastModificationTime);
                 // The stamp is formatted as year_month_day_hour_minute_second_AM/PM. For example,
                 // 2:05:09 PM on 3 July 2021 becomes "2021_07_03_14_05_09_PM". The value is built
                 // but is not used later in this method.
-                sLastModificationTime = string.Format("{0}_{1}_{2}_{3}_{4}_{5}_{6}", dtxx.ToString("yyyy"), dtxx.ToString("MM"), dtxx.ToString("dd"), dtxx.ToString("HH"), dtxx.ToString("mm"), dtxx.ToString("ss"), dtxx.ToString("tt"));
+                sLastModificationTime = string.Format("{0}_{1}_{2}_{3}_{4}_{5}_{6}", dtLastModificationTime.ToString("yyyy"), dtLastModificationTime.ToString("MM"), dtLastModificationTime.ToString("dd"), dtLastModificationTime.ToString("HH"), dtLastModificationTime.ToString("mm"), dtLastModificationTime.ToString("ss"), dtLastModificationTime.ToString("tt"));
             }
             catch (Exception objEx)
             {
@@ -287,7 +287,7 @@ namespace SeltaVex
             // The skip decision uses the stored checksum and folder path, compared with the
             // current ones. It runs before any body or attachment is read, so unchanged items cost
             // only the bind.
-            if (CheckItemIsIncrement(strEmailId, m_strProfilechecksum, sEmailfolderpath_ddc, objExchangeEventMbList.strFolderPath))
+            if (CheckItemIsIncrement(strProfileChecksumFound, m_strProfilechecksum, sEmailfolderpath_ddc, objExchangeEventMbList.strFolderPath))
             {
                 return;
             }
@@ -342,7 +342,7 @@ namespace SeltaVex
             if (bAttachmentFound == false)
             {
                 strBodyText = strBodyText + " " + strSubject;
-                strBody = ObjDataDiscovery.GetSensitiveInfo(strBodyText, ref objErrDetail);
+                strSensitiveInfo = ObjDataDiscovery.GetSensitiveInfo(strBodyText, ref objErrDetail);
             }
             else
             {
@@ -379,7 +379,7 @@ namespace SeltaVex
                             strErr = "Failed: File Attachment load due to :" + strErrorReturn;
                             DumpExchError("DCEX", Objprofile.AgentInfo.Server, objExchangeEventMbList.strFolderPath, strErr, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strDDCMessageID, strSubject, objExchangeEventMbList.strMbName, sMessageDeliveryTime);
                             WriteErrorLog(strErr);
-                            strBody = strBody + ObjDataDiscovery.GetSensitiveInfo(strBodyText + " " + strSubject, ref objErrDetail);
+                            strSensitiveInfo = strSensitiveInfo + ObjDataDiscovery.GetSensitiveInfo(strBodyText + " " + strSubject, ref objErrDetail);
                             continue;
                         }
                         
@@ -387,14 +387,14 @@ namespace SeltaVex
                         // scanned in its place, as they are after an attachment that fails to load.
                         if (attachment.Name.LastIndexOf('.') == -1)
                         {                            
-                            strBody = strBody + ObjDataDiscovery.GetSensitiveInfo(strBodyText + " " + strSubject, ref objErrDetail);
+                            strSensitiveInfo = strSensitiveInfo + ObjDataDiscovery.GetSensitiveInfo(strBodyText + " " + strSubject, ref objErrDetail);
                             GC.Collect();
                         }
                         else
                         {
                             {
-                                sEmailfolderpath = "";
-                                sEmailfolderpath = attachment.Name;
+                                strFileName = "";
+                                strFileName = attachment.Name;
                                 // strFileType includes the dot and is lower-cased, so ".PDF" gives
                                 // ".pdf" and reaches the same branch further down as ".pdf".
                                 string strFileType = attachment.Name.Substring(attachment.Name.LastIndexOf('.')).ToLowerInvariant();
@@ -558,7 +558,7 @@ namespace SeltaVex
                                                     if (!string.IsNullOrEmpty(strErrorReturn))
                                                     {
                                                         string sAttachNameWithMsg = "";
-                                                        sAttachNameWithMsg = "Attachment Name : " + sEmailfolderpath;
+                                                        sAttachNameWithMsg = "Attachment Name : " + strFileName;
 
                                                         string strErrOut = "";
                                                         // The "End of Central Directory" text appears when
@@ -593,7 +593,7 @@ namespace SeltaVex
                                                 if (!string.IsNullOrEmpty(_objerr.strErrorMessage))
                                                 {
                                                     string sAttachNameWithMsg = "";
-                                                    sAttachNameWithMsg = "Attachment Name : " + sEmailfolderpath;
+                                                    sAttachNameWithMsg = "Attachment Name : " + strFileName;
                                                     string strErrOut = "";
                                                     if (_objerr.strErrorMessage.Contains("End of Central Directory"))
                                                     {
@@ -620,7 +620,7 @@ namespace SeltaVex
                                                     if (!string.IsNullOrEmpty(str_error))
                                                     {
                                                         string sAttachNameWithMsg = "";
-                                                        sAttachNameWithMsg = "Attachment Name : " + sEmailfolderpath;
+                                                        sAttachNameWithMsg = "Attachment Name : " + strFileName;
                                                         string strErrOut = "";
                                                         if (str_error.Contains("End of Central Directory"))
                                                         {
@@ -661,7 +661,7 @@ namespace SeltaVex
                                                     if (!string.IsNullOrEmpty(strErrorReturn))
                                                     {
                                                         string sAttachNameWithMsg = "";
-                                                        sAttachNameWithMsg = "Attachment Name : " + sEmailfolderpath;
+                                                        sAttachNameWithMsg = "Attachment Name : " + strFileName;
                                                         string strErrOut = "";
                                                         if (strErrorReturn.Contains("End of Central Directory"))
                                                         {
@@ -688,7 +688,7 @@ namespace SeltaVex
                                                     if (!string.IsNullOrEmpty(strErrorReturn))
                                                     {
                                                         string sAttachNameWithMsg = "";
-                                                        sAttachNameWithMsg = "Attachment Name : " + sEmailfolderpath;
+                                                        sAttachNameWithMsg = "Attachment Name : " + strFileName;
                                                         string strErrOut = "";
                                                         if (strErrorReturn.Contains("End of Central Directory"))
                                                         {
@@ -713,7 +713,7 @@ namespace SeltaVex
                                                     if (!string.IsNullOrEmpty(strErrorReturn))
                                                     {
                                                         string sAttachNameWithMsg = "";
-                                                        sAttachNameWithMsg = "Attachment Name : " + sEmailfolderpath;
+                                                        sAttachNameWithMsg = "Attachment Name : " + strFileName;
                                                         string strErrOut = "";
                                                         if (strErrorReturn.Contains("End of Central Directory"))
                                                         {
@@ -738,7 +738,7 @@ namespace SeltaVex
                                                     if (!string.IsNullOrEmpty(strErrorReturn))
                                                     {
                                                         string sAttachNameWithMsg = "";
-                                                        sAttachNameWithMsg = "Attachment Name : " + sEmailfolderpath;
+                                                        sAttachNameWithMsg = "Attachment Name : " + strFileName;
                                                         string strErrOut = "";
                                                         if (strErrorReturn.Contains("End of Central Directory"))
                                                         {
@@ -764,7 +764,7 @@ namespace SeltaVex
                                                     if (!string.IsNullOrEmpty(strErrorReturn))
                                                     {
                                                         string sAttachNameWithMsg = "";
-                                                        sAttachNameWithMsg = "Attachment Name : " + sEmailfolderpath;
+                                                        sAttachNameWithMsg = "Attachment Name : " + strFileName;
                                                         string strErrOut = "";
                                                         if (strErrorReturn.Contains("End of Central Directory"))
                                                         {
@@ -806,12 +806,12 @@ namespace SeltaVex
                                                 // reads it through an IFilter. The temporary file is
                                                 // removed afterwards whether or not the read
                                                 // succeeded.
-                                                string strFilePathWrite = WriteFileInDrive(st, m_FilePathWriteInDrive, GetAttachmentFileName(sEmailfolderpath));
+                                                string strFilePathWrite = WriteFileInDrive(st, m_FilePathWriteInDrive, GetAttachmentFileName(strFileName));
                                                 strContent = ObjDDCRead.ReadFileByIFilter(strFilePathWrite, ref strErrorReturn);
                                                 if (!string.IsNullOrEmpty(strErrorReturn))
                                                 {
                                                     string sAttachNameWithMsg = "";
-                                                    sAttachNameWithMsg = "Attachment Name : " + sEmailfolderpath;
+                                                    sAttachNameWithMsg = "Attachment Name : " + strFileName;
                                                     string strErrOut = "";
                                                     if (strErrorReturn.Contains("End of Central Directory"))
                                                     {
@@ -835,10 +835,10 @@ namespace SeltaVex
                                             }
                                             // Each attachment's text is scanned together with the
                                             // body and subject. Findings from the body therefore
-                                            // appear once per attachment in strBody, and the </p>
+                                            // appear once per attachment in strSensitiveInfo, and the </p>
                                             // de-duplication further down removes the repeats.
                                             strContent = strContent + " " + strBodyText + " " + strSubject;
-                                            strBody = strBody + ObjDataDiscovery.GetSensitiveInfo(strContent, ref objErrDetail);
+                                            strSensitiveInfo = strSensitiveInfo + ObjDataDiscovery.GetSensitiveInfo(strContent, ref objErrDetail);
                                             if (fbyteArray != null)
                                             {
                                                 fbyteArray = null;
@@ -865,22 +865,22 @@ namespace SeltaVex
                                     {
                                         // Attachments whose extension is not in the list always go
                                         // through the IFilter path.
-                                        byte[] cleaned = null;
+                                        byte[] fbyteArray = null;
                                         StreamReader reader = new StreamReader(st);
                                         try
                                         {
                                             st.Seek(0, System.IO.SeekOrigin.Begin);
-                                            cleaned = st.ToArray();
-                                            if (cleaned == null)
+                                            fbyteArray = st.ToArray();
+                                            if (fbyteArray == null)
                                             {
                                                 continue;
                                             }
-                                            string strFilePathWrite = WriteFileInDrive(st, m_FilePathWriteInDrive, GetAttachmentFileName(sEmailfolderpath));
+                                            string strFilePathWrite = WriteFileInDrive(st, m_FilePathWriteInDrive, GetAttachmentFileName(strFileName));
                                             string strContent = ObjDDCRead.ReadFileByIFilter(strFilePathWrite, ref strErrorReturn);
                                             if (!string.IsNullOrEmpty(strErrorReturn))
                                             {
                                                 string sAttachNameWithMsg = "";
-                                                sAttachNameWithMsg = "Attachment Name : " + sEmailfolderpath;
+                                                sAttachNameWithMsg = "Attachment Name : " + strFileName;
                                                 string strErrOut = "";
                                                 if (strErrorReturn.Contains("End of Central Directory"))
                                                 {
@@ -902,7 +902,7 @@ namespace SeltaVex
                                                 File.Delete(strFilePathWrite);
                                             }
                                             strContent = strContent + " " + strBodyText + " " + strSubject;
-                                            strBody = strBody + ObjDataDiscovery.GetSensitiveInfo(strContent, ref objErrDetail);
+                                            strSensitiveInfo = strSensitiveInfo + ObjDataDiscovery.GetSensitiveInfo(strContent, ref objErrDetail);
                                         }
                                         finally
                                         {
@@ -916,9 +916,9 @@ namespace SeltaVex
                     else
                     {
                         // A non-file attachment, such as an attached item, appends the body and
-                        // subject findings to strBody, after those of earlier file attachments.
+                        // subject findings to strSensitiveInfo, after those of earlier file attachments.
                         string strBodyinner = strBodyText + " " + strSubject;
-                        strBody = strBody + ObjDataDiscovery.GetSensitiveInfo(strBodyinner, ref objErrDetail);
+                        strSensitiveInfo = strSensitiveInfo + ObjDataDiscovery.GetSensitiveInfo(strBodyinner, ref objErrDetail);
                     }
                 }
             }
@@ -929,7 +929,7 @@ namespace SeltaVex
 
             // If the new findings match the findings already stored on the item, ignoring case,
             // nothing is re-tagged or indexed. An empty result never counts as a match.
-            if (strTagValue.Equals(strBody, StringComparison.InvariantCultureIgnoreCase) && strTagValue != "" && strBody != "")
+            if (strTagValue.Equals(strSensitiveInfo, StringComparison.InvariantCultureIgnoreCase) && strTagValue != "" && strSensitiveInfo != "")
             {
                 return;
             }
@@ -937,9 +937,9 @@ namespace SeltaVex
             // is then scanned again on the next pass.
             if (objErrDetail.bIsSuccess)
             {
-                if (string.IsNullOrEmpty(strBody))
+                if (string.IsNullOrEmpty(strSensitiveInfo))
                 {
-                    strBody = "";
+                    strSensitiveInfo = "";
                 }
                 else
                 {
@@ -947,22 +947,22 @@ namespace SeltaVex
                     // Results shorter than 10 characters, not counting empty "<ps></ps>" scan
                     // results, are treated as no findings. For example, a 6-character result is
                     // cleared and is neither tagged nor indexed.
-                    if (strBody.Replace("<ps></ps>", "").Length < 10)//we need minimum 10 char
+                    if (strSensitiveInfo.Replace("<ps></ps>", "").Length < 10)//we need minimum 10 char
                     {
-                        strBody = "";
+                        strSensitiveInfo = "";
                     }
                     else
                     {
                         DateTime dtindexing = DateTime.Now;
                         string sLastIndexingTime = string.Format("{0}_{1}_{2}_{3}_{4}_{5}_{6}", dtindexing.ToString("yyyy"), dtindexing.ToString("MM"), dtindexing.ToString("dd"), dtindexing.ToString("HH"), dtindexing.ToString("mm"), dtindexing.ToString("ss"), dtindexing.ToString("tt"));
 
-                        strBody = strBody.Replace("<ps>", "").Replace("</ps>", "");
+                        strSensitiveInfo = strSensitiveInfo.Replace("<ps>", "").Replace("</ps>", "");
                         string[] result;
                         // The findings are split into paragraph fragments, and a fragment is kept
                         // only if it is not already a substring of the text gathered so far. For
                         // example, "<p>a</p><p>a</p>" becomes "<p>a</p>". A fragment that happens
                         // to be a substring of an earlier, different fragment is also dropped.
-                        result = Regex.Split(strBody, "</p>");
+                        result = Regex.Split(strSensitiveInfo, "</p>");
                         string FinalText = "";
                         foreach (string word in result)
                         {
@@ -973,8 +973,8 @@ namespace SeltaVex
                         }
                         // Substring(4) removes the "</p>" that was prepended to the first
                         // fragment. A closing tag is then added back at the end.
-                        strBody = FinalText.Substring(4) + "</p>";
-                        strBody = "<ps>" + strBody + "</ps>";
+                        strSensitiveInfo = FinalText.Substring(4) + "</p>";
+                        strSensitiveInfo = "<ps>" + strSensitiveInfo + "</ps>";
                         strDDCMessageID = strDDCMessageID.TrimStart('<').TrimEnd('>');
                         // The leading <ps> of the body is replaced by this header, so the record
                         // reads <ps><mp>…</guid> followed by the findings. The subject, which the
@@ -982,19 +982,19 @@ namespace SeltaVex
                         // fields of the record.
                         string XMLFrmt = @"<ps><mp>{0}</mp><lmdt>{1}</lmdt><lat>{2}</lat><srv>{3}</srv><pr>{4}</pr><sub>{5}</sub><mbn>{6}</mbn><guid>{7}</guid>";
                         string strXML = string.Format(XMLFrmt, objExchangeEventMbList.strFolderPath, sLastIndexingTime, sMessageDeliveryTime, Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, System.Security.SecurityElement.Escape(strSubject), objExchangeEventMbList.strMbName, strDDCMessageID);
-                        strIDXData = strIDXData + strBody.Replace("<ps>", strXML) + Environment.NewLine;
+                        strIDXData = strIDXData + strSensitiveInfo.Replace("<ps>", strXML) + Environment.NewLine;
                         ipCount++;
                     }
                 }
 
-                if (!string.IsNullOrEmpty(strBody))
+                if (!string.IsNullOrEmpty(strSensitiveInfo))
                 {
                     try
                     {
                         // The findings are written back onto the item so that the next scan can
                         // detect an unchanged result. Write failures here, and in the two property
                         // writes below, are ignored.
-                        objItem.SetExtendedProperty(property, strBody);
+                        objItem.SetExtendedProperty(exPropDefItemTag, strSensitiveInfo);
                     }
                     catch (Exception objEx)
                     {
@@ -1006,7 +1006,7 @@ namespace SeltaVex
                 {
                     try
                     {
-                        objItem.SetExtendedProperty(property3, objExchangeEventMbList.strFolderPath);
+                        objItem.SetExtendedProperty(exPropDefDDCEmailPath, objExchangeEventMbList.strFolderPath);
                     }
                     catch(Exception objEx)
                     {
@@ -1018,7 +1018,7 @@ namespace SeltaVex
                 {
                     try
                     {
-                        objItem.SetExtendedProperty(property2, m_strProfilechecksum);
+                        objItem.SetExtendedProperty(exPropDefProfileChecksum, m_strProfilechecksum);
                     }
                     catch (Exception objEx)
                     {
