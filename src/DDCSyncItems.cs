@@ -317,16 +317,15 @@ namespace SeltaVex
             try
             {
 
-                var hiddenFolderProp = new ExtendedPropertyDefinition(PidTagAttributeHidden.Tag, MapiPropertyType.Boolean);
                 // Create a view with a page size of 100
                 FolderView view = new FolderView(100);
-                view.PropertySet = new PropertySet(hiddenFolderProp, FolderSchema.DisplayName);
+                view.PropertySet = new PropertySet(PidTagAttributeHidden, FolderSchema.DisplayName);
 
                 // Deep traversal searches all descendants, not just the direct children.
                 view.Traversal = Microsoft.Exchange.WebServices.Data.FolderTraversal.Deep;
 
                 // Search for all folders that are marked as hidden.
-               FindFoldersResults findResults = service.FindFolders(parentFolder.Id, new SearchFilter.IsEqualTo(hiddenFolderProp, true), view);
+               FindFoldersResults findResults = service.FindFolders(parentFolder.Id, new SearchFilter.IsEqualTo(PidTagAttributeHidden, true), view);
 
                 foreach (Folder folder in findResults)
                 {
