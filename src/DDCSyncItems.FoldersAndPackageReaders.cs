@@ -258,7 +258,7 @@ namespace SeltaVex
         {
             try
             {
-                PropertySet propSet = new PropertySet(BasePropertySet.FirstClassProperties, Prop_FolderPath, Prop_PR_ATTR_HIDDEN);
+                PropertySet propSet = new PropertySet(BasePropertySet.FirstClassProperties, Prop_FolderPath, PidTagAttributeHidden);
                 Folder fd = Folder.Bind(service, folderId, propSet);
 
                 string strOriginalName = null;
@@ -281,7 +281,7 @@ namespace SeltaVex
                 }
 
                 bool bIsFolderHidden = false;
-                fd.TryGetProperty(Prop_PR_ATTR_HIDDEN, out bIsFolderHidden);
+                fd.TryGetProperty(PidTagAttributeHidden, out bIsFolderHidden);
                 
                 if(bIsFolderHidden == true)
                 {
